@@ -725,7 +725,7 @@ internal static class InventoryStackAllPatch
   private static bool Prefix(Inventory __instance, Inventory fromInventory, ref int __result)
   {
     RitualChest ritual = RitualChest.Of(__instance);
-    if (ritual == null || fromInventory == null || ritual.State != RitualState.Running) return true;
+    if (ritual == null || fromInventory == null || ritual.State != RitualChest.StateRunning) return true;
 
     // The list is a copy because items are removed from the source while looping.
     List<ItemDrop.ItemData> moved = new List<ItemDrop.ItemData>(fromInventory.GetAllItems());
@@ -761,7 +761,7 @@ internal static class InventoryGridDropItemPatch
   {
     Inventory target = __instance.GetInventory();
     RitualChest ritual = RitualChest.Of(target) ?? RitualChest.Of(fromInventory);
-    if (ritual == null || ritual.State != RitualState.Running || item == null || target == null) return true;
+    if (ritual == null || ritual.State != RitualChest.StateRunning || item == null || target == null) return true;
 
     ItemDrop.ItemData dropped = target.GetItemAt(pos.x, pos.y);
     // An empty slot or a same-name stack passes. Dropping onto a different item would swap the

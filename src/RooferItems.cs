@@ -316,10 +316,10 @@ namespace EasyRoofing
             // Points the item at its own clone, which is what IsHammer's first check reads.
             itemDrop.m_itemData.m_dropPrefab = go;
 
-            // Modèle remplacé : lueur verte avec symbole ; sinon, simple teinte verte.
+            // Modèle remplacé : voile vert léger ; sinon, simple teinte verte.
             if (modelReplaced)
             {
-                Greenify.Apply(go, includeSymbol: true);
+                Greenify.Apply(go, lightTint: true);
             }
             else
             {
@@ -351,7 +351,7 @@ namespace EasyRoofing
                 shared.m_icons = new Sprite[] { UiKit.TintSprite(shared.m_icons[0], IconGreen, 0.65f) };
             }
             itemDrop.m_itemData.m_dropPrefab = go;
-            Greenify.Apply(go, includeSymbol: false);
+            Greenify.Apply(go, lightTint: false);
             _rune = go;
         }
 

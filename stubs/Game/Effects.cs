@@ -1,0 +1,112 @@
+// Stand-in for the game's effects and hazards: EffectList (sounds and visual effects played at a
+// place), Incinerator (the obliterator and its lever effects), Aoe (an area that deals damage),
+// HitData (damage) and LightningBolt (the visual of a lightning strike). Nothing is drawn or
+// heard: what would be shown is printed.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+// A list of effect prefabs to play together.
+[Serializable]
+public class EffectList
+{
+    // How long a played effect stays.
+    private const float Lifetime = 5f;
+
+    public EffectData[] m_effectPrefabs = new EffectData[0];
+
+    [Serializable]
+    public class EffectData
+    {
+        public GameObject m_prefab;
+        public bool m_enabled = true;
+        public int m_variant = -1;
+        public bool m_attach;
+        public bool m_follow;
+        public bool m_inheritParentRotation;
+        public bool m_inheritParentScale;
+        public bool m_randomRotation;
+        public bool m_scale;
+        public string m_childTransform = string.Empty;
+    }
+
+    // Plays the enabled effects (of that variant, if one is given) at basePos and returns them.
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    {
+        List<GameObject> made = new List<GameObject>();
+        foreach (EffectData data in m_effectPrefabs)
+        {
+            if (data == null || !data.m_enabled || data.m_prefab == null ||
+                (variant >= 0 && data.m_variant >= 0 && data.m_variant != variant))
+            {
+                continue;
+            }
+            Vector3 pos = basePos;
+            Quaternion rot = data.m_randomRotation ? Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) : baseRot;
+            Transform child = baseParent != null && !string.IsNullOrEmpty(data.m_childTransform)
+                ? baseParent.Find(data.m_childTransform)
+                : null;
+            if (child != null)
+            {
+                pos = child.position;
+            }
+            GameObject effect = UnityEngine.Object.Instantiate(data.m_prefab, pos, rot);
+            if (data.m_attach && baseParent != null)
+            {
+                effect.transform.SetParent(child != null ? child : baseParent, true);
+            }
+            if (data.m_scale)
+            {
+                effect.transform.localScale = effect.transform.localScale * scale;
+            }
+            System.Console.WriteLine("[effect] " + data.m_prefab.name + " at " + Format(pos));
+            UnityEngine.Object.Destroy(effect, Lifetime);
+            made.Add(effect);
+        }
+        return made.ToArray();
+    }
+
+    internal static string Format(Vector3 p)
+    {
+        return string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:0.0}, {1:0.0}, {2:0.0})", p.x, p.y, p.z);
+    }
+}
+
+// The obliterator: pulling its lever plays effects, then lightning strikes inside it.
+public class Incinerator : MonoBehaviour
+{
+    public float m_effectDelayMin = 2.5f;
+    public float m_effectDelayMax = 3.5f;
+    public EffectList m_leverEffects = new EffectList();
+    public GameObject m_lightingAOEs;
+}
+
+// An area that hurts what is in it.
+public class Aoe : MonoBehaviour
+{
+    public HitData.DamageTypes m_damage;
+}
+
+// One hit and its damage.
+public class HitData
+{
+    public DamageTypes m_damage;
+
+    [Serializable]
+    public struct DamageTypes
+    {
+        public float m_blunt;
+        public float m_fire;
+        public float m_lightning;
+    }
+}
+
+// The visible bolt of a lightning strike: it strikes its parent's place when it starts.
+public class LightningBolt : MonoBehaviour
+{
+    private void Start()
+    {
+        Transform target = transform.parent != null ? transform.parent : transform;
+        System.Console.WriteLine("[lightning] strike at " + EffectList.Format(target.position));
+    }
+}

@@ -1,0 +1,60 @@
+// Stand-in for UnityEngine's MonoBehaviour: script components with lifecycle
+// messages (Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy),
+// Invoke and coroutines. The Engine class drives them.
+using System.Collections;
+
+namespace UnityEngine
+{
+    public class MonoBehaviour : Behaviour
+    {
+        [Structural]
+        internal bool awoken;
+
+        [Structural]
+        internal bool started;
+
+        // Whether OnEnable has run without a matching OnDisable.
+        [Structural]
+        internal bool enabledNotified;
+
+        public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time);
+
+        public bool IsInvoking(string methodName) => Engine.IsInvoking(this, methodName);
+
+        public void CancelInvoke(string methodName) => Engine.CancelInvoke(this, methodName);
+
+        // Runs the routine up to its first yield now, then from the frame loop.
+        public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
+    }
+
+    public class YieldInstruction
+    {
+    }
+
+    // Waits the given seconds of game time.
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float seconds;
+
+        public WaitForSeconds(float seconds)
+        {
+            this.seconds = seconds;
+        }
+    }
+
+    // A running coroutine; can itself be yielded to wait for its end.
+    public sealed class Coroutine : YieldInstruction
+    {
+        internal MonoBehaviour owner;
+        internal readonly System.Collections.Generic.Stack<IEnumerator> stack = new System.Collections.Generic.Stack<IEnumerator>();
+        internal double resumeAt;
+        internal Coroutine waitFor;
+        internal bool done;
+
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
+        {
+            this.owner = owner;
+            stack.Push(routine);
+        }
+    }
+}

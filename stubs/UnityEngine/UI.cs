@@ -1,0 +1,450 @@
+// Stand-in for Unity's UI: RectTransform geometry, Canvas, CanvasGroup, Screen,
+// UnityEngine.UI components that keep their values (no layout is computed, nothing
+// is drawn), UnityEvent, and the EventSystem's selection.
+using System.Collections.Generic;
+using UnityEngine.Events;
+
+namespace UnityEngine
+{
+    // Anchors, pivot, anchoredPosition and sizeDelta are the stored layout. localPosition
+    // follows from them and the parent's rect; a localPosition written through Transform
+    // members (position, SetParent keeping world pose...) is taken back as anchoredPosition.
+    public sealed class RectTransform : Transform
+    {
+        private Vector2 _anchorMin = new Vector2(0.5f, 0.5f);
+        private Vector2 _anchorMax = new Vector2(0.5f, 0.5f);
+        private Vector2 _pivot = new Vector2(0.5f, 0.5f);
+        private Vector2 _anchoredPosition;
+        private Vector2 _sizeDelta = new Vector2(100f, 100f);
+
+        // The localPosition this class last wrote, to notice writes from elsewhere.
+        private Vector3 _written;
+
+        public Vector2 anchorMin
+        {
+            get => _anchorMin;
+            set => Change(() => _anchorMin = value);
+        }
+
+        public Vector2 anchorMax
+        {
+            get => _anchorMax;
+            set => Change(() => _anchorMax = value);
+        }
+
+        public Vector2 pivot
+        {
+            get => _pivot;
+            set => Change(() => _pivot = value);
+        }
+
+        // The pivot's position relative to the point of the anchor area at the pivot.
+        public Vector2 anchoredPosition
+        {
+            get
+            {
+                TakeExternal();
+                return _anchoredPosition;
+            }
+            set => Change(() => _anchoredPosition = value);
+        }
+
+        // The rect's size minus the anchor area's size.
+        public Vector2 sizeDelta
+        {
+            get => _sizeDelta;
+            set => Change(() => _sizeDelta = value);
+        }
+
+        // Lower-left corner relative to the lower-left anchor.
+        public Vector2 offsetMin
+        {
+            get
+            {
+                Vector2 p = anchoredPosition;
+                return new Vector2(p.x - _pivot.x * _sizeDelta.x, p.y - _pivot.y * _sizeDelta.y);
+            }
+            set
+            {
+                Vector2 max = offsetMax;
+                Change(() => SetOffsets(value, max));
+            }
+        }
+
+        // Upper-right corner relative to the upper-right anchor.
+        public Vector2 offsetMax
+        {
+            get
+            {
+                Vector2 p = anchoredPosition;
+                return new Vector2(p.x + (1f - _pivot.x) * _sizeDelta.x, p.y + (1f - _pivot.y) * _sizeDelta.y);
+            }
+            set
+            {
+                Vector2 min = offsetMin;
+                Change(() => SetOffsets(min, value));
+            }
+        }
+
+        // In local space, relative to the pivot. A RectTransform without a RectTransform
+        // parent is sized by sizeDelta alone.
+        public Rect rect
+        {
+            get
+            {
+                Vector2 size = _sizeDelta;
+                if (parentRef is RectTransform parent)
+                {
+                    Rect p = parent.rect;
+                    size.x += (_anchorMax.x - _anchorMin.x) * p.width;
+                    size.y += (_anchorMax.y - _anchorMin.y) * p.height;
+                }
+                return new Rect(-_pivot.x * size.x, -_pivot.y * size.y, size.x, size.y);
+            }
+        }
+
+        // Bottom-left, top-left, top-right, bottom-right, in world space.
+        public void GetWorldCorners(Vector3[] fourCornersArray)
+        {
+            if (fourCornersArray == null || fourCornersArray.Length < 4)
+            {
+                return;
+            }
+            var chain = new List<RectTransform>();
+            for (Transform t = this; t != null; t = t.parentRef)
+            {
+                if (t is RectTransform rt)
+                {
+                    chain.Insert(0, rt);
+                }
+            }
+            foreach (RectTransform rt in chain)
+            {
+                rt.TakeExternal();
+                rt.Write();
+            }
+            Rect r = rect;
+            fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0f));
+            fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
+            fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
+            fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
+        }
+
+        // Adds a RectTransform in place of the plain Transform (as Unity's RequireComponent does).
+        internal static void Require(GameObject go)
+        {
+            if (go != null && !(go.transform is RectTransform))
+            {
+                go.AddComponent(typeof(RectTransform));
+            }
+        }
+
+        private void SetOffsets(Vector2 min, Vector2 max)
+        {
+            _sizeDelta = max - min;
+            _anchoredPosition = new Vector2(min.x + _pivot.x * _sizeDelta.x, min.y + _pivot.y * _sizeDelta.y);
+        }
+
+        // Applies one layout change, then places this transform and its RectTransform children.
+        private void Change(System.Action edit)
+        {
+            TakeExternalBelow(this);
+            edit();
+            Refresh(this);
+        }
+
+        private static void TakeExternalBelow(RectTransform rt)
+        {
+            rt.TakeExternal();
+            foreach (Transform child in rt.children)
+            {
+                if (child is RectTransform c)
+                {
+                    TakeExternalBelow(c);
+                }
+            }
+        }
+
+        private static void Refresh(RectTransform rt)
+        {
+            rt.Write();
+            foreach (Transform child in rt.children)
+            {
+                if (child is RectTransform c)
+                {
+                    Refresh(c);
+                }
+            }
+        }
+
+        // The point of the parent's rect that anchoredPosition is measured from.
+        private Vector2 AnchorReference()
+        {
+            if (!(parentRef is RectTransform parent))
+            {
+                return Vector2.zero;
+            }
+            Rect p = parent.rect;
+            float ax = _anchorMin.x + (_anchorMax.x - _anchorMin.x) * _pivot.x;
+            float ay = _anchorMin.y + (_anchorMax.y - _anchorMin.y) * _pivot.y;
+            return new Vector2(p.x + ax * p.width, p.y + ay * p.height);
+        }
+
+        // A localPosition written from elsewhere becomes the new anchoredPosition.
+        private void TakeExternal()
+        {
+            Vector3 local = localPosition;
+            if (local.x != _written.x || local.y != _written.y)
+            {
+                Vector2 reference = AnchorReference();
+                _anchoredPosition = new Vector2(local.x - reference.x, local.y - reference.y);
+                _written = local;
+            }
+        }
+
+        private void Write()
+        {
+            Vector2 reference = AnchorReference();
+            Vector3 local = new Vector3(reference.x + _anchoredPosition.x, reference.y + _anchoredPosition.y, localPosition.z);
+            localPosition = local;
+            _written = local;
+        }
+    }
+
+    public sealed class Canvas : Behaviour
+    {
+        public Canvas()
+        {
+            RectTransform.Require(gameObject);
+        }
+
+        // The top-most Canvas among this one's ancestors, itself included.
+        public Canvas rootCanvas
+        {
+            get
+            {
+                Canvas top = this;
+                for (Transform t = transform.parent; t != null; t = t.parent)
+                {
+                    Canvas c = t.GetComponent<Canvas>();
+                    if (c != null)
+                    {
+                        top = c;
+                    }
+                }
+                return top;
+            }
+        }
+    }
+
+    public sealed class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; } = 1f;
+        public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
+        public bool ignoreParentGroups { get; set; }
+    }
+
+    // The host may set the size; 1920×1080 by default.
+    public static class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+    }
+
+    [System.Serializable]
+    public class RectOffset
+    {
+        public int left;
+        public int right;
+        public int top;
+        public int bottom;
+
+        public RectOffset()
+        {
+        }
+
+        public RectOffset(int left, int right, int top, int bottom)
+        {
+            this.left = left;
+            this.right = right;
+            this.top = top;
+            this.bottom = bottom;
+        }
+    }
+
+    public enum TextAnchor
+    {
+        UpperLeft,
+        UpperCenter,
+        UpperRight,
+        MiddleLeft,
+        MiddleCenter,
+        MiddleRight,
+        LowerLeft,
+        LowerCenter,
+        LowerRight
+    }
+}
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+
+    // Runtime listeners, run in the order they were added.
+    public class UnityEvent
+    {
+        private readonly List<UnityAction> _listeners = new List<UnityAction>();
+
+        public void AddListener(UnityAction call) => _listeners.Add(call);
+
+        // Listeners added while running wait for the next Invoke.
+        public void Invoke()
+        {
+            foreach (UnityAction call in _listeners.ToArray())
+            {
+                call();
+            }
+        }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public class Graphic : MonoBehaviour
+    {
+        public Graphic()
+        {
+            RectTransform.Require(gameObject);
+        }
+
+        public Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; } = true;
+        public RectTransform rectTransform => transform as RectTransform;
+    }
+
+    public class Image : Graphic
+    {
+        public enum Type
+        {
+            Simple,
+            Sliced,
+            Tiled,
+            Filled
+        }
+
+        public Sprite sprite { get; set; }
+        public Type type { get; set; } = Type.Simple;
+        public bool preserveAspect { get; set; }
+    }
+
+    public class Button : MonoBehaviour
+    {
+        // Not copied by Instantiate: a copy starts with no runtime listeners, as in Unity.
+        [Structural]
+        private ButtonClickedEvent _onClick = new ButtonClickedEvent();
+
+        public class ButtonClickedEvent : UnityEvent
+        {
+        }
+
+        public ButtonClickedEvent onClick
+        {
+            get => _onClick;
+            set => _onClick = value;
+        }
+
+        public bool interactable { get; set; } = true;
+    }
+
+    public class Outline : MonoBehaviour
+    {
+        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
+        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
+    }
+
+    // The settings shared by both layout groups; they are only kept.
+    public abstract class HorizontalOrVerticalLayoutGroup : MonoBehaviour
+    {
+        public RectOffset padding { get; set; } = new RectOffset();
+        public TextAnchor childAlignment { get; set; } = TextAnchor.UpperLeft;
+        public float spacing { get; set; }
+        public bool childControlWidth { get; set; } = true;
+        public bool childControlHeight { get; set; } = true;
+        public bool childForceExpandWidth { get; set; } = true;
+        public bool childForceExpandHeight { get; set; } = true;
+    }
+
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
+    {
+    }
+
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
+    {
+    }
+
+    public class ContentSizeFitter : MonoBehaviour
+    {
+        public enum FitMode
+        {
+            Unconstrained,
+            MinSize,
+            PreferredSize
+        }
+
+        public FitMode horizontalFit { get; set; } = FitMode.Unconstrained;
+        public FitMode verticalFit { get; set; } = FitMode.Unconstrained;
+    }
+
+    // -1 means "not set", as in Unity.
+    public class LayoutElement : MonoBehaviour
+    {
+        public float minWidth { get; set; } = -1f;
+        public float minHeight { get; set; } = -1f;
+        public float preferredWidth { get; set; } = -1f;
+        public float preferredHeight { get; set; } = -1f;
+    }
+
+    // No layout is computed: both calls do nothing.
+    public static class LayoutRebuilder
+    {
+        public static void MarkLayoutForRebuild(RectTransform rect)
+        {
+        }
+
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
+        {
+        }
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public class EventSystem : MonoBehaviour
+    {
+        // Enabled EventSystems in the order they were enabled.
+        private static readonly List<EventSystem> Enabled = new List<EventSystem>();
+
+        // The last enabled EventSystem, or null.
+        public static EventSystem current
+        {
+            get
+            {
+                Enabled.RemoveAll(e => e == null);
+                return Enabled.Count > 0 ? Enabled[Enabled.Count - 1] : null;
+            }
+        }
+
+        public GameObject currentSelectedGameObject { get; private set; }
+
+        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+
+        private void OnEnable()
+        {
+            Enabled.Remove(this);
+            Enabled.Add(this);
+        }
+
+        private void OnDisable() => Enabled.Remove(this);
+    }
+}
