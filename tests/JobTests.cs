@@ -157,6 +157,7 @@ namespace EasyRoofing.Tests
 
             play.Do("click Back");
             string cards = string.Join("\n", MenuTexts());
+            Assert.Equal(2, MenuTexts().Count(t => t.StartsWith("<b>")));
             Assert.Contains("<b>Wood roof</b>\n<size=13><color=#C9BFA9>3 shapes   •   Per piece: 2 Wood", cards);
             Assert.Contains("<b>Darkwood roof</b>\n<size=13><color=#C9BFA9>2 shapes   •   Per piece: 2 Fine wood, 1 Tar", cards);
 
@@ -260,6 +261,8 @@ namespace EasyRoofing.Tests
             RitualChest chest = Play.Chest();
             Assert.Equal("6 $item_wood", string.Join(", ", chest.Container.GetInventory().GetAllItems().Select(i => i.m_stack + " " + i.m_shared.m_name)));
             Assert.Contains("Ritual complete", chest.Container.GetHoverText());
+            play.Do("use EasyRoofing_ThunderRune");
+            Assert.EndsWith("(nothing happens)" + System.Environment.NewLine, play.Out.ToString());
 
             play.Do("take Wood", "wait 2");
             Assert.True(chest == null);

@@ -555,16 +555,12 @@ public class Container : MonoBehaviour
         m_lastRevision = m_nview.GetZDO().DataRevision;
     }
 
-    // The piece broke: its contents would drop on the ground; here they are lost.
+    // The piece broke: its contents drop on the ground (here, they are printed).
     private void OnDestroyed()
     {
         if (m_inventory.NrOfItems() > 0)
         {
-            System.Console.WriteLine("[container] " + Localization.instance.Localize(m_name) + " destroyed, lost: " + Localization.instance.Localize(m_inventory.Describe()));
-        }
-        if (ZNetScene.instance != null)
-        {
-            ZNetScene.instance.Destroy(gameObject);
+            System.Console.WriteLine("[container] " + Localization.instance.Localize(m_name) + " destroyed, drops: " + Localization.instance.Localize(m_inventory.Describe()));
         }
     }
 }
