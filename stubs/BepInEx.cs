@@ -96,11 +96,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public string ConfigFilePath
-        {
-            get { return m_path; }
-        }
-
         // Binds a setting: its value comes from the file when present, otherwise the default.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
@@ -343,11 +338,6 @@ namespace BepInEx.Logging
         public void LogError(object data)
         {
             Log("Error", data);
-        }
-
-        public void LogDebug(object data)
-        {
-            Log("Debug", data);
         }
 
         private void Log(string level, object data)

@@ -13,14 +13,7 @@ namespace TMPro
     public enum TextAlignmentOptions
     {
         TopLeft,
-        Top,
-        TopRight,
-        Left,
         Center,
-        Right,
-        BottomLeft,
-        Bottom,
-        BottomRight,
         MidlineLeft,
         Midline,
         MidlineRight
@@ -30,16 +23,13 @@ namespace TMPro
     public enum FontStyles
     {
         Normal = 0,
-        Bold = 1,
-        Italic = 2
+        Bold = 1
     }
 
     public enum TextOverflowModes
     {
         Overflow,
-        Ellipsis,
-        Masking,
-        Truncate
+        Ellipsis
     }
 
     public enum TextWrappingModes

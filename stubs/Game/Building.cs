@@ -11,7 +11,6 @@ public class Piece : MonoBehaviour
     public enum PieceCategory
     {
         Misc,
-        Crafting,
         Building,
         Furniture
     }

@@ -130,7 +130,7 @@ public class Player : Humanoid
             text += " x" + amount;
         }
         m_messages.Add(text);
-        System.Console.WriteLine((type == MessageHud.MessageType.Center ? "[centre] " : "[top left] ") + text);
+        System.Console.WriteLine("[centre] " + text);
     }
 
     public bool InCutscene()

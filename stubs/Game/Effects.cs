@@ -90,13 +90,9 @@ public class Aoe : MonoBehaviour
 // One hit and its damage.
 public class HitData
 {
-    public DamageTypes m_damage;
-
     [Serializable]
     public struct DamageTypes
     {
-        public float m_blunt;
-        public float m_fire;
         public float m_lightning;
     }
 }

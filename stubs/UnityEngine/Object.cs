@@ -103,12 +103,6 @@ namespace UnityEngine
             Live.Remove(this);
         }
 
-        public static T Instantiate<T>(T original)
-            where T : Object
-        {
-            return (T)Copy(original, null, false, null);
-        }
-
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays)
             where T : Object
         {
@@ -119,12 +113,6 @@ namespace UnityEngine
             where T : Object
         {
             return (T)Copy(original, null, false, (position, rotation));
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent)
-            where T : Object
-        {
-            return (T)Copy(original, parent, false, (position, rotation));
         }
 
         private static Object Copy(Object original, Transform parent, bool worldPositionStays, (Vector3, Quaternion)? pose)

@@ -221,27 +221,17 @@ namespace UnityEngine
 
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5,
-        RGBAHalf = 17,
-        RGBAFloat = 20
+        RGBA32 = 4
     }
 
     public enum TextureWrapMode
     {
-        Repeat,
-        Clamp,
-        Mirror,
-        MirrorOnce
+        Repeat
     }
 
     public enum FilterMode
     {
-        Point,
-        Bilinear,
-        Trilinear
+        Bilinear
     }
 
     // Pixels are kept row by row from the bottom-left, as Color32.
@@ -369,7 +359,6 @@ namespace UnityEngine
     public enum RenderTextureReadWrite
     {
         Default,
-        Linear,
         sRGB
     }
 
@@ -451,10 +440,7 @@ namespace UnityEngine
 
     public enum LightType
     {
-        Spot,
-        Directional,
-        Point,
-        Area
+        Point
     }
 
     public class Light : Behaviour
@@ -467,9 +453,7 @@ namespace UnityEngine
 
     public enum GradientMode
     {
-        Blend,
-        Fixed,
-        PerceptualBlend
+        Blend
     }
 
     public struct GradientColorKey
@@ -568,8 +552,6 @@ namespace UnityEngine
             copy[index] = position;
             _positions = copy;
         }
-
-        public Vector3 GetPosition(int index) => _positions[index];
 
         // The colour gradient; startColor and endColor are its first and last keys.
         public Gradient colorGradient

@@ -55,8 +55,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
-
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (parent == null)
@@ -186,10 +184,6 @@ namespace UnityEngine
         public Vector3 lossyScale => parentRef == null ? _localScale : Vector3.Scale(parentRef.lossyScale, _localScale);
 
         public Vector3 forward => rotation * Vector3.forward;
-
-        public Vector3 up => rotation * Vector3.up;
-
-        public Vector3 right => rotation * Vector3.right;
 
         // Local point to world point through the whole parent chain.
         public Vector3 TransformPoint(Vector3 point)

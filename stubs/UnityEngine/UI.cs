@@ -275,15 +275,8 @@ namespace UnityEngine
 
     public enum TextAnchor
     {
-        UpperLeft,
         UpperCenter,
-        UpperRight,
-        MiddleLeft,
-        MiddleCenter,
-        MiddleRight,
-        LowerLeft,
-        LowerCenter,
-        LowerRight
+        MiddleCenter
     }
 }
 
@@ -328,10 +321,8 @@ namespace UnityEngine.UI
         public enum Type
         {
             Simple,
-            Sliced,
-            Tiled,
-            Filled
-        }
+            Sliced
+    }
 
         public Sprite sprite { get; set; }
         public Type type { get; set; } = Type.Simple;
@@ -354,7 +345,6 @@ namespace UnityEngine.UI
             set => _onClick = value;
         }
 
-        public bool interactable { get; set; } = true;
     }
 
     public class Outline : MonoBehaviour
@@ -367,7 +357,7 @@ namespace UnityEngine.UI
     public abstract class HorizontalOrVerticalLayoutGroup : MonoBehaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
-        public TextAnchor childAlignment { get; set; } = TextAnchor.UpperLeft;
+        public TextAnchor childAlignment { get; set; }
         public float spacing { get; set; }
         public bool childControlWidth { get; set; } = true;
         public bool childControlHeight { get; set; } = true;
@@ -388,9 +378,8 @@ namespace UnityEngine.UI
         public enum FitMode
         {
             Unconstrained,
-            MinSize,
             PreferredSize
-        }
+    }
 
         public FitMode horizontalFit { get; set; } = FitMode.Unconstrained;
         public FitMode verticalFit { get; set; } = FitMode.Unconstrained;
