@@ -151,6 +151,7 @@ namespace EasyRoofing.Tests
             play.Do("press BuildMenu");
 
             Assert.True(RoofMenu.IsOpen);
+            Assert.False(Hud.IsPieceSelectionVisible());
             Assert.Contains("How it works", MenuTexts());
             Assert.Contains("GuideSeen = true", File.ReadAllText(Path.Combine(Play.ConfigFolder, Plugin.Guid + ".cfg")));
             Assert.Equal(CursorLockMode.None, ZCursor.LockState);
