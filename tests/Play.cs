@@ -52,8 +52,6 @@ namespace EasyRoofing.Tests
 
         internal static Player Me => Player.m_localPlayer;
 
-        internal static List<string> Messages => Me.m_messages;
-
         internal static string Last => Me.m_messages.LastOrDefault();
 
         /// <summary>

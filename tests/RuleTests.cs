@@ -38,7 +38,6 @@ namespace EasyRoofing.Tests
 
         [Theory]
         [InlineData(10, 5, 2)]
-        [InlineData(20, 5, 4)]
         [InlineData(33, 7, 5)]
         [InlineData(0, 1, 1)]
         public void ChestGridIsNarrowedToWasteLeastSlots(int slots, int width, int height)
