@@ -18,9 +18,11 @@ namespace EasyRoofing
 
         /// <summary>
         /// A recorded piece still stands when one of that prefab is within this distance of its
-        /// recorded place.
+        /// recorded place; colliders are searched a little wider, as a piece's origin may lie at
+        /// the edge of its collider.
         /// </summary>
         private const float PlaceTolerance = 0.05f;
+        private const float SearchRadius = 1f;
 
         private static readonly Collider[] Hits = new Collider[64];
 
@@ -43,7 +45,7 @@ namespace EasyRoofing
                 return true;
             }
 
-            if (ritual.Container == null || ritual.Container.IsInUse())
+            if (ritual.Container.IsInUse())
             {
                 Tell(user, Lang.Get("ritual_busy"));
                 return true;
@@ -88,7 +90,7 @@ namespace EasyRoofing
             List<Piece> found = new List<Piece>();
             foreach (PieceRecord record in records)
             {
-                int count = Physics.OverlapSphereNonAlloc(record.Position, PlaceTolerance, Hits, Selection.PieceMask,
+                int count = Physics.OverlapSphereNonAlloc(record.Position, SearchRadius, Hits, Selection.PieceMask,
                     QueryTriggerInteraction.Ignore);
                 for (int i = 0; i < count; i++)
                 {
@@ -243,12 +245,7 @@ namespace EasyRoofing
         /// </summary>
         private static void Refill(RitualChest ritual, Dictionary<string, int> spent, Dictionary<string, int> recovered)
         {
-            Inventory inventory = ritual.Container != null ? ritual.Container.GetInventory() : null;
-            if (inventory == null)
-            {
-                return;
-            }
-
+            Inventory inventory = ritual.Container.GetInventory();
             RitualChest.Filling = true;
             try
             {
