@@ -39,10 +39,6 @@ public static class World
         Scene<Chat>("Chat");
         Scene<MessageHud>("MessageHud");
         Scene<Menu>("Menu");
-        Scene<Minimap>("Minimap");
-        Scene<StoreGui>("Store");
-        Scene<TextInput>("TextInput");
-        Scene<Console>("Console");
         Localization.instance.SetLanguage("English");
 
         // The databases wake with their lists filled, as the game loads them.

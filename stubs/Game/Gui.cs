@@ -87,71 +87,37 @@ public class Menu : MonoBehaviour
     }
 }
 
-// The map; the host can open it through m_open.
-public class Minimap : MonoBehaviour
+// The map, the shop, the text entry box and the developer console: no action of this world opens
+// them, so they stay closed.
+public static class Minimap
 {
-    private static Minimap m_instance;
-    public bool m_open;
-
-    private void Awake()
-    {
-        m_instance = this;
-    }
-
     public static bool IsOpen()
     {
-        return m_instance != null && m_instance.m_open;
+        return false;
     }
 }
 
-// A trader's shop window; the host can open it through m_visible.
-public class StoreGui : MonoBehaviour
+public static class StoreGui
 {
-    private static StoreGui m_instance;
-    public bool m_visible;
-
-    private void Awake()
-    {
-        m_instance = this;
-    }
-
     public static bool IsVisible()
     {
-        return m_instance != null && m_instance.m_visible;
+        return false;
     }
 }
 
-// The text entry box (signs, names); the host can open it through m_visible.
-public class TextInput : MonoBehaviour
+public static class TextInput
 {
-    private static TextInput m_instance;
-    public bool m_visible;
-
-    private void Awake()
-    {
-        m_instance = this;
-    }
-
     public static bool IsVisible()
     {
-        return m_instance != null && m_instance.m_visible;
+        return false;
     }
 }
 
-// The developer console; the host can open it through m_visible.
-public class Console : MonoBehaviour
+public static class Console
 {
-    private static Console m_instance;
-    public bool m_visible;
-
-    private void Awake()
-    {
-        m_instance = this;
-    }
-
     public static bool IsVisible()
     {
-        return m_instance != null && m_instance.m_visible;
+        return false;
     }
 }
 
