@@ -58,11 +58,7 @@ namespace UnityEngine
                 if (!b.started && b.awoken && Runs(b))
                 {
                     b.started = true;
-                    object result = Call(b, "Start");
-                    if (result is IEnumerator routine)
-                    {
-                        StartCoroutine(b, routine);
-                    }
+                    Call(b, "Start");
                 }
             }
             foreach (MonoBehaviour b in current)
@@ -332,10 +328,6 @@ namespace UnityEngine
                     co.done = true;
                     continue;
                 }
-                if (co.waitFor != null && !co.waitFor.done)
-                {
-                    continue;
-                }
                 if (co.resumeAt > _time + 1e-6)
                 {
                     continue;
@@ -345,54 +337,28 @@ namespace UnityEngine
             Coroutines.RemoveAll(co => co.done);
         }
 
-        // Runs the coroutine until its next wait.
+        // Runs the coroutine until its next wait: WaitForSeconds, or the next frame for anything else.
         private static void Advance(Coroutine co)
         {
-            co.waitFor = null;
             co.resumeAt = 0;
-            while (co.stack.Count > 0 && !co.done)
+            bool more;
+            try
             {
-                IEnumerator top = co.stack.Peek();
-                bool more;
-                try
-                {
-                    more = top.MoveNext();
-                }
-                catch (Exception e)
-                {
-                    Log(e);
-                    co.done = true;
-                    return;
-                }
-                if (!more)
-                {
-                    co.stack.Pop();
-                    continue;
-                }
-                switch (top.Current)
-                {
-                    case WaitForSeconds wait:
-                        co.resumeAt = _time + wait.seconds;
-                        return;
-                    case Coroutine other:
-                        co.waitFor = other;
-                        return;
-                    case IEnumerator nested:
-                        co.stack.Push(nested);
-                        continue;
-                    default:
-                        return; // null or anything else: next frame
-                }
+                more = co.routine.MoveNext();
             }
-            co.done = true;
-
-            // a routine waiting for this one goes on at once
-            foreach (Coroutine waiter in Coroutines.ToArray())
+            catch (Exception e)
             {
-                if (waiter.waitFor == co && !waiter.done)
-                {
-                    Advance(waiter);
-                }
+                Log(e);
+                co.done = true;
+                return;
+            }
+            if (!more)
+            {
+                co.done = true;
+            }
+            else if (co.routine.Current is WaitForSeconds wait)
+            {
+                co.resumeAt = _time + wait.seconds;
             }
         }
 

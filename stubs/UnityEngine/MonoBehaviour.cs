@@ -42,19 +42,18 @@ namespace UnityEngine
         }
     }
 
-    // A running coroutine; can itself be yielded to wait for its end.
+    // A running coroutine.
     public sealed class Coroutine : YieldInstruction
     {
-        internal MonoBehaviour owner;
-        internal readonly System.Collections.Generic.Stack<IEnumerator> stack = new System.Collections.Generic.Stack<IEnumerator>();
+        internal readonly MonoBehaviour owner;
+        internal readonly IEnumerator routine;
         internal double resumeAt;
-        internal Coroutine waitFor;
         internal bool done;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            stack.Push(routine);
+            this.routine = routine;
         }
     }
 }
