@@ -50,7 +50,7 @@ namespace BepInEx
             {
                 if (m_config == null)
                 {
-                    m_config = new ConfigFile(Path.Combine(Paths.ConfigPath, Info.GUID + ".cfg"), true);
+                    m_config = new ConfigFile(Path.Combine(Paths.ConfigPath, Info.GUID + ".cfg"));
                 }
                 return m_config;
             }
@@ -83,29 +83,18 @@ namespace BepInEx.Configuration
         private readonly string m_path;
         private readonly List<ConfigEntryBase> m_entries = new List<ConfigEntryBase>();
 
-        // Values read from the file, by "section/key", kept even while nothing binds them.
+        // Values read from the file, by "section/key".
         private readonly Dictionary<string, string> m_fileValues = new Dictionary<string, string>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             m_path = configPath;
             Read();
-            if (saveOnInit)
-            {
-                Save();
-            }
         }
 
-        // Binds a setting: its value comes from the file when present, otherwise the default.
+        // Binds a setting (each once): its value comes from the file when present, otherwise the default.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            foreach (ConfigEntryBase existing in m_entries)
-            {
-                if (existing.Section == section && existing.Key == key)
-                {
-                    return (ConfigEntry<T>)existing;
-                }
-            }
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
             string text;
             if (m_fileValues.TryGetValue(section + "/" + key, out text))
@@ -117,7 +106,7 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        // Writes every bound entry (and every value of the file that nothing bound yet).
+        // Writes every bound entry.
         public void Save()
         {
             var sections = new List<string>();
@@ -138,42 +127,14 @@ namespace BepInEx.Configuration
                     {
                         continue;
                     }
-                    foreach (string line in (entry.Description ?? string.Empty).Split('\n'))
-                    {
-                        text.Append("## ").Append(line.TrimEnd('\r')).Append('\n');
-                    }
+                    text.Append("## ").Append(entry.Description).Append('\n');
                     text.Append("# Setting type: ").Append(entry.SettingType.Name).Append('\n');
                     text.Append("# Default value: ").Append(entry.GetSerializedDefault()).Append('\n');
                     text.Append(entry.Key).Append(" = ").Append(entry.GetSerializedValue()).Append("\n\n");
                 }
             }
-            foreach (KeyValuePair<string, string> unbound in m_fileValues)
-            {
-                if (!IsBound(unbound.Key))
-                {
-                    int slash = unbound.Key.IndexOf('/');
-                    text.Append('[').Append(unbound.Key.Substring(0, slash)).Append("]\n\n");
-                    text.Append(unbound.Key.Substring(slash + 1)).Append(" = ").Append(unbound.Value).Append("\n\n");
-                }
-            }
-            string folder = Path.GetDirectoryName(m_path);
-            if (!string.IsNullOrEmpty(folder))
-            {
-                Directory.CreateDirectory(folder);
-            }
+            Directory.CreateDirectory(Path.GetDirectoryName(m_path));
             File.WriteAllText(m_path, text.ToString(), new UTF8Encoding(false));
-        }
-
-        private bool IsBound(string sectionKey)
-        {
-            foreach (ConfigEntryBase entry in m_entries)
-            {
-                if (entry.Section + "/" + entry.Key == sectionKey)
-                {
-                    return true;
-                }
-            }
-            return false;
         }
 
         // Reads "[Section]" headers and "Key = value" lines; comments start with '#'.
@@ -252,10 +213,6 @@ namespace BepInEx.Configuration
             get { return m_value; }
             set
             {
-                if (Equals(m_value, value))
-                {
-                    return;
-                }
                 m_value = value;
                 ConfigFile.Save();
             }
@@ -276,30 +233,13 @@ namespace BepInEx.Configuration
             return ToText(DefaultValue);
         }
 
-        // A value that does not parse leaves the current one.
         public override void SetSerializedValue(string value)
         {
-            try
-            {
-                Type type = typeof(T);
-                object parsed;
-                if (type == typeof(string))
-                {
-                    parsed = value;
-                }
-                else if (type.IsEnum)
-                {
-                    parsed = Enum.Parse(type, value, true);
-                }
-                else
-                {
-                    parsed = Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
-                }
-                m_value = (T)parsed;
-            }
-            catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidCastException || e is OverflowException)
-            {
-            }
+            Type type = typeof(T);
+            object parsed = type.IsEnum
+                ? Enum.Parse(type, value, true)
+                : Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+            m_value = (T)parsed;
         }
 
         private static string ToText(T value)
@@ -364,7 +304,7 @@ namespace BepInEx.Bootstrap
             foreach (Type type in assembly.GetTypes())
             {
                 BepInPlugin info = type.GetCustomAttribute<BepInPlugin>();
-                if (info == null || type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type))
+                if (info == null)
                 {
                     continue;
                 }
@@ -395,14 +335,7 @@ namespace BepInEx.Bootstrap
                     return loaded;
                 }
             }
-            try
-            {
-                return Assembly.Load(name);
-            }
-            catch (IOException)
-            {
-                return Assembly.LoadFrom(assemblyPath);
-            }
+            return Assembly.Load(name);
         }
     }
 }

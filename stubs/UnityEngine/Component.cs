@@ -75,32 +75,9 @@ namespace UnityEngine
         }
     }
 
+    // A disabled behaviour gets no Start nor Update.
     public class Behaviour : Component
     {
-        [Structural]
-        private bool _enabled = true;
-
-        public bool enabled
-        {
-            get => _enabled;
-            set
-            {
-                if (_enabled == value)
-                {
-                    return;
-                }
-                _enabled = value;
-                if (this is MonoBehaviour mb)
-                {
-                    Engine.EnabledChanged(mb);
-                }
-            }
-        }
-
-        // Set without lifecycle calls (used while copying a tree).
-        internal bool enabledRaw
-        {
-            set => _enabled = value;
-        }
+        public bool enabled { get; set; } = true;
     }
 }

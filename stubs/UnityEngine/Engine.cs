@@ -34,8 +34,6 @@ namespace UnityEngine
         private static readonly List<Object> EndOfFrame = new List<Object>();
         private static readonly List<(Object target, double due)> Delayed = new List<(Object, double)>();
 
-        private static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
-
         // Game time kept in double so long runs do not drift.
         private static double _time;
 
@@ -100,50 +98,33 @@ namespace UnityEngine
                     go.DestroyNow();
                 }
             }
-            EndOfFrame.RemoveAll(o => o.destroyed);
-            Delayed.RemoveAll(d => d.target.destroyed);
         }
 
         private static bool Runs(MonoBehaviour b) =>
-            !b.destroyed && b.enabled && b.gameObject != null && b.gameObject.activeInHierarchy;
+            !b.destroyed && b.enabled && b.gameObject.activeInHierarchy;
 
         // ---- lifecycle messages ----
 
-        private static MethodInfo FindMethod(Type type, string name)
+        // Calls a message if the script or one of its bases has it; an exception is logged, not thrown.
+        private static void Call(MonoBehaviour b, string name)
         {
-            if (Methods.TryGetValue((type, name), out MethodInfo found))
-            {
-                return found;
-            }
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-            for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+            for (Type t = b.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
             {
-                found = t.GetMethod(name, flags, null, Type.EmptyTypes, null);
-                if (found != null)
+                MethodInfo method = t.GetMethod(name, flags, null, Type.EmptyTypes, null);
+                if (method == null)
                 {
-                    break;
+                    continue;
                 }
-            }
-            Methods[(type, name)] = found;
-            return found;
-        }
-
-        // Calls a message if the script has it; an exception is logged, not thrown.
-        private static object Call(MonoBehaviour b, string name)
-        {
-            MethodInfo method = FindMethod(b.GetType(), name);
-            if (method == null)
-            {
-                return null;
-            }
-            try
-            {
-                return method.Invoke(b, null);
-            }
-            catch (TargetInvocationException e)
-            {
-                Log(e.InnerException ?? e);
-                return null;
+                try
+                {
+                    method.Invoke(b, null);
+                }
+                catch (TargetInvocationException e)
+                {
+                    Log(e.InnerException);
+                }
+                return;
             }
         }
 
@@ -153,18 +134,13 @@ namespace UnityEngine
             System.Console.Error.WriteLine(e);
         }
 
-        // Awake then OnEnable for one behaviour of an object active in hierarchy.
+        // Awake, once, for a behaviour of an object active in hierarchy.
         internal static void Wake(MonoBehaviour b)
         {
             if (!b.awoken)
             {
                 b.awoken = true;
                 Call(b, "Awake");
-            }
-            if (!b.destroyed && b.enabled && !b.enabledNotified && b.gameObject.activeInHierarchy)
-            {
-                b.enabledNotified = true;
-                Call(b, "OnEnable");
             }
         }
 
@@ -188,71 +164,13 @@ namespace UnityEngine
             }
         }
 
-        // OnDisable on every behaviour of a tree that just left the active hierarchy; its coroutines stop.
-        private static void Deactivate(GameObject go)
-        {
-            foreach (Component c in go.components.ToArray())
-            {
-                if (c is MonoBehaviour b)
-                {
-                    Disable(b);
-                    StopCoroutines(b);
-                }
-            }
-            foreach (Transform child in go.transform.children.ToArray())
-            {
-                Deactivate(child.gameObject);
-            }
-        }
-
-        private static void Disable(MonoBehaviour b)
-        {
-            if (b.enabledNotified)
-            {
-                b.enabledNotified = false;
-                Call(b, "OnDisable");
-            }
-        }
-
-        // Called when an object's activeInHierarchy may have changed (SetActive, SetParent).
-        internal static void ActiveChanged(GameObject go, bool wasActive)
-        {
-            bool now = go.activeInHierarchy;
-            if (now && !wasActive)
-            {
-                Activate(go);
-            }
-            else if (!now && wasActive)
-            {
-                Deactivate(go);
-            }
-        }
-
-        // Called when Behaviour.enabled flips.
-        internal static void EnabledChanged(MonoBehaviour b)
-        {
-            if (!b.awoken || b.gameObject == null || !b.gameObject.activeInHierarchy)
-            {
-                return;
-            }
-            if (b.enabled)
-            {
-                Wake(b);
-            }
-            else
-            {
-                Disable(b);
-            }
-        }
-
-        // OnDisable and OnDestroy of a behaviour being destroyed; drops its invokes and coroutines.
+        // OnDestroy of a behaviour being destroyed; drops its invokes and coroutines.
         internal static void Kill(MonoBehaviour b)
         {
             if (b.destroyed)
             {
                 return;
             }
-            Disable(b);
             if (b.awoken)
             {
                 b.awoken = false;
@@ -279,17 +197,11 @@ namespace UnityEngine
             due.Sort((a, b) => a.due.CompareTo(b.due));
             foreach (var invoke in due)
             {
-                if (!Invokes.Remove(invoke) || invoke.owner.destroyed)
+                // Gone if cancelled meanwhile.
+                if (Invokes.Remove(invoke))
                 {
-                    continue;
+                    Call(invoke.owner, invoke.method);
                 }
-                MethodInfo method = FindMethod(invoke.owner.GetType(), invoke.method);
-                if (method == null)
-                {
-                    Log(new MissingMethodException(invoke.owner.GetType().Name, invoke.method));
-                    continue;
-                }
-                Call(invoke.owner, invoke.method);
             }
         }
 
@@ -297,10 +209,6 @@ namespace UnityEngine
 
         internal static Coroutine StartCoroutine(MonoBehaviour b, IEnumerator routine)
         {
-            if (routine == null)
-            {
-                throw new ArgumentNullException(nameof(routine));
-            }
             var co = new Coroutine(b, routine);
             Coroutines.Add(co);
             Advance(co);
@@ -323,16 +231,11 @@ namespace UnityEngine
         {
             foreach (Coroutine co in Coroutines.ToArray())
             {
-                if (co.done || co.owner.destroyed)
+                // Done when its behaviour died during this loop.
+                if (!co.done && co.resumeAt <= _time + 1e-6)
                 {
-                    co.done = true;
-                    continue;
+                    Advance(co);
                 }
-                if (co.resumeAt > _time + 1e-6)
-                {
-                    continue;
-                }
-                Advance(co);
             }
             Coroutines.RemoveAll(co => co.done);
         }

@@ -68,7 +68,10 @@ namespace UnityEngine
             }
             bool was = activeInHierarchy;
             _activeSelf = value;
-            Engine.ActiveChanged(this, was);
+            if (!was)
+            {
+                Engine.Activate(this);
+            }
         }
 
         public T AddComponent<T>()
@@ -91,7 +94,7 @@ namespace UnityEngine
             return c;
         }
 
-        // Creates and attaches a component without running Awake/OnEnable.
+        // Creates and attaches a component without running Awake.
         internal Component AddComponentSilently(Type type)
         {
             if (type.IsAbstract || !typeof(Component).IsAssignableFrom(type))
@@ -240,7 +243,7 @@ namespace UnityEngine
             return default;
         }
 
-        // Tears the tree down: OnDisable/OnDestroy first, parents before children, then marks it dead.
+        // Tears the tree down: OnDestroy first, parents before children, then marks it dead.
         internal override void DestroyNow()
         {
             if (destroyed)

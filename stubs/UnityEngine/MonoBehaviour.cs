@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's MonoBehaviour: script components with lifecycle
-// messages (Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy),
+// messages (Awake, Start, Update, LateUpdate, OnDestroy),
 // Invoke and coroutines. The Engine class drives them.
 using System.Collections;
 
@@ -12,10 +12,6 @@ namespace UnityEngine
 
         [Structural]
         internal bool started;
-
-        // Whether OnEnable has run without a matching OnDisable.
-        [Structural]
-        internal bool enabledNotified;
 
         public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time);
 

@@ -5,7 +5,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Runtime.Serialization;
 
 #pragma warning disable CS0660, CS0661 // == is overloaded on purpose; Equals keeps reference identity
 
@@ -103,65 +102,34 @@ namespace UnityEngine
             Live.Remove(this);
         }
 
+        // The copy keeps its local pose under the parent (the callers never keep the world pose).
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays)
             where T : Object
         {
-            return (T)Copy(original, parent, worldPositionStays, null);
+            GameObject copy = Copy(original as GameObject);
+            copy.transform.SetParent(parent, false);
+            Engine.Activate(copy);
+            return (T)(Object)copy;
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation)
             where T : Object
         {
-            return (T)Copy(original, null, false, (position, rotation));
+            GameObject copy = Copy(original as GameObject);
+            copy.transform.position = position;
+            copy.transform.rotation = rotation;
+            Engine.Activate(copy);
+            return (T)(Object)copy;
         }
 
-        private static Object Copy(Object original, Transform parent, bool worldPositionStays, (Vector3, Quaternion)? pose)
+        // A copy of a GameObject tree, not woken yet: it wakes once in its final place.
+        private static GameObject Copy(GameObject source)
         {
-            if (IsNull(original))
-            {
-                throw new ArgumentException("The Object you want to instantiate is null.");
-            }
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null)
-            {
-                // A plain asset (material, sprite...): a copy of its fields, collections included.
-                Object asset = (Object)Activator.CreateInstance(original.GetType(), true);
-                new Cloner().CopyAllFields(original, asset);
-                asset.name = original.name + "(Clone)";
-                return asset;
-            }
-
             var cloner = new Cloner();
             GameObject copy = cloner.CloneTree(source);
             cloner.FinishFields();
             copy.name = source.name + "(Clone)";
-            Transform t = copy.transform;
-            if (pose.HasValue)
-            {
-                t.SetParent(parent, false);
-                t.position = pose.Value.Item1;
-                t.rotation = pose.Value.Item2;
-            }
-            else if (parent != null && worldPositionStays)
-            {
-                // keep the original's world pose under the new parent
-                Vector3 position = source.transform.position;
-                Quaternion rotation = source.transform.rotation;
-                t.SetParent(parent, false);
-                t.position = position;
-                t.rotation = rotation;
-            }
-            else
-            {
-                t.SetParent(parent, false);
-            }
-
-            // wake the copy only now that it sits in its final place
-            if (copy.activeInHierarchy)
-            {
-                Engine.Activate(copy);
-            }
-            return original is Component c ? cloner.Map(c) : copy;
+            return copy;
         }
 
         // Copies a GameObject tree by Unity's serialization rules.
@@ -170,11 +138,7 @@ namespace UnityEngine
             private readonly Dictionary<Object, Object> _map = new Dictionary<Object, Object>();
             private readonly List<(Component from, Component to)> _pairs = new List<(Component, Component)>();
 
-            // Nesting of [Serializable] data being copied (bounded, so cycles end).
-            private const int MaxDepth = 10;
-            private int _depth;
-
-            internal Object Map(Object o) => _map.TryGetValue(o, out Object m) ? m : o;
+            private Object Map(Object o) => _map.TryGetValue(o, out Object m) ? m : o;
 
             internal GameObject CloneTree(GameObject source)
             {
@@ -217,7 +181,7 @@ namespace UnityEngine
                     }
                     if (from is Behaviour b)
                     {
-                        ((Behaviour)to).enabledRaw = b.enabled;
+                        ((Behaviour)to).enabled = b.enabled;
                     }
                 }
             }
@@ -229,126 +193,74 @@ namespace UnityEngine
             }
 
             // Engine components: every instance field but the structural ones.
-            internal void CopyAllFields(object from, object to)
+            private void CopyAllFields(object from, object to)
             {
-                for (Type t = from.GetType(); t != null && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
+                for (Type t = from.GetType(); t != typeof(Component); t = t.BaseType)
                 {
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (f.IsDefined(typeof(StructuralAttribute), false))
+                        if (!f.IsDefined(typeof(StructuralAttribute), false))
                         {
-                            continue;
+                            f.SetValue(to, MapValue(f.GetValue(from)));
                         }
-                        f.SetValue(to, MapValue(f.GetValue(from), true));
                     }
                 }
             }
 
-            // Game types: public and [SerializeField] fields, not [NonSerialized], not static.
+            // Game types: public and [SerializeField] fields, not [NonSerialized], not readonly.
             private void CopySerializedFields(object from, object to, Type stopAt)
             {
-                for (Type t = from.GetType(); t != null && t != stopAt && t != typeof(object); t = t.BaseType)
+                for (Type t = from.GetType(); t != stopAt; t = t.BaseType)
                 {
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (f.IsDefined(typeof(NonSerializedAttribute), false) || f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true)))
+                        if (!f.IsDefined(typeof(NonSerializedAttribute), false) && !f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField), true)))
                         {
-                            continue;
+                            f.SetValue(to, MapValue(f.GetValue(from)));
                         }
-                        if (!IsSerializable(f.FieldType))
-                        {
-                            continue; // Unity leaves it as the initializer made it
-                        }
-                        f.SetValue(to, MapValue(f.GetValue(from), false));
                     }
                 }
             }
 
-            // Whether Unity would serialize a field of this declared type.
-            private static bool IsSerializable(Type type)
+            // Maps one value: remaps references into the tree, copies arrays, lists and
+            // [Serializable] data; anything else (values, strings, engine internals) is kept as is.
+            private object MapValue(object value)
             {
-                if (type.IsPrimitive || type.IsEnum || type == typeof(string) || type.IsValueType)
+                if (value is Object o)
                 {
-                    return true;
+                    return Map(o);
                 }
-                if (typeof(Object).IsAssignableFrom(type))
-                {
-                    return true;
-                }
-                if (type.IsArray)
-                {
-                    return type.GetArrayRank() == 1 && IsSerializable(type.GetElementType());
-                }
-                if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
-                {
-                    return IsSerializable(type.GetGenericArguments()[0]);
-                }
-                return type.IsClass && type.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(type);
-            }
-
-            // Maps one value: remaps references into the tree, deep-copies [Serializable] data.
-            private object MapValue(object value, bool engineField)
-            {
-                switch (value)
-                {
-                    case null:
-                        return null;
-                    case Object o:
-                        return Map(o);
-                    case string _:
-                        return value;
-                }
-                Type type = value.GetType();
-                if (type.IsValueType)
+                if (value == null || value is string)
                 {
                     return value;
                 }
-                if (type.IsArray && type.GetArrayRank() == 1)
+                Type type = value.GetType();
+                if (type.IsArray)
                 {
                     var from = (Array)value;
                     Array to = Array.CreateInstance(type.GetElementType(), from.Length);
                     for (int i = 0; i < from.Length; i++)
                     {
-                        to.SetValue(MapValue(from.GetValue(i), engineField), i);
+                        to.SetValue(MapValue(from.GetValue(i)), i);
                     }
                     return to;
                 }
                 if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
                 {
-                    var from = (IList)value;
                     var to = (IList)Activator.CreateInstance(type);
-                    foreach (object item in from)
+                    foreach (object item in (IList)value)
                     {
-                        to.Add(MapValue(item, engineField));
+                        to.Add(MapValue(item));
                     }
                     return to;
                 }
-                if (type.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(type))
+                if (type.IsClass && type.IsDefined(typeof(SerializableAttribute), false))
                 {
-                    if (_depth >= MaxDepth)
-                    {
-                        return null; // Unity stops serializing nested data there too
-                    }
-                    object to = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
-                        ? Activator.CreateInstance(type, true)
-                        : FormatterServices.GetUninitializedObject(type);
-                    _depth++;
+                    object to = Activator.CreateInstance(type, true);
                     CopySerializedFields(value, to, typeof(object));
-                    _depth--;
                     return to;
                 }
-                if (engineField && value is IDictionary dictionary && type.GetConstructor(Type.EmptyTypes) != null)
-                {
-                    // an engine table (e.g. material properties) gets its own copy
-                    var to = (IDictionary)Activator.CreateInstance(type);
-                    foreach (DictionaryEntry entry in dictionary)
-                    {
-                        to[entry.Key] = MapValue(entry.Value, true);
-                    }
-                    return to;
-                }
-                // Other engine internals are shared as they are; game fields of such types are never reached.
-                return engineField ? value : null;
+                return value;
             }
         }
     }

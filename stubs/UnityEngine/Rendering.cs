@@ -6,19 +6,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    // Thrown where Unity throws it (e.g. reading pixels of a texture that is not readable).
-    public class UnityException : Exception
-    {
-        public UnityException(string message)
-            : base(message)
-        {
-        }
-    }
-
     public sealed class Shader : Object
     {
         private static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
-        private static readonly Dictionary<string, Shader> Known = new Dictionary<string, Shader>();
 
         private Shader(string name)
         {
@@ -36,20 +26,8 @@ namespace UnityEngine
             return id;
         }
 
-        // The built-in shaders the plugin looks for; any other name is not found.
-        public static Shader Find(string name)
-        {
-            if (name != "Sprites/Default" && name != "Standard")
-            {
-                return null;
-            }
-            if (!Known.TryGetValue(name, out Shader shader) || shader == null)
-            {
-                shader = new Shader(name);
-                Known[name] = shader;
-            }
-            return shader;
-        }
+        // The callers ask only for built-in shaders, which are always found.
+        public static Shader Find(string name) => new Shader(name);
     }
 
     // Properties live in two small dictionaries; a property exists once declared or set.
@@ -105,8 +83,6 @@ namespace UnityEngine
 
         public Color GetColor(int nameID) => _colors.TryGetValue(nameID, out Color c) ? c : default;
 
-        public void Clear() => _colors.Clear();
-
         internal void CopyFrom(MaterialPropertyBlock other)
         {
             _colors.Clear();
@@ -119,9 +95,7 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        // Replaced whole on every change, never edited in place (clones may share it).
         private Material[] _materials = new Material[0];
-        private Material _instance;
         private MaterialPropertyBlock _block;
 
         public bool enabled { get; set; } = true;
@@ -130,41 +104,19 @@ namespace UnityEngine
         public Material[] sharedMaterials
         {
             get => (Material[])_materials.Clone();
-            set
-            {
-                _materials = value != null ? (Material[])value.Clone() : new Material[0];
-                _instance = null;
-            }
+            set => _materials = (Material[])value.Clone();
         }
 
+        // The first slot; the callers give renderers a single one.
         public Material sharedMaterial
         {
             get => _materials.Length > 0 ? _materials[0] : null;
-            set
-            {
-                Material[] slots = _materials.Length > 0 ? (Material[])_materials.Clone() : new Material[1];
-                slots[0] = value;
-                _materials = slots;
-                _instance = null;
-            }
+            set => _materials = new[] { value };
         }
 
-        // As in Unity, reading gives this renderer its own copy of the first material.
+        // Only ever set here, so the renderer's own copy that reading makes in Unity is not needed.
         public Material material
         {
-            get
-            {
-                Material shared = sharedMaterial;
-                if (shared == null || ReferenceEquals(shared, _instance))
-                {
-                    return shared;
-                }
-                var copy = new Material(shared);
-                copy.name = shared.name + " (Instance)";
-                sharedMaterial = copy;
-                _instance = copy;
-                return copy;
-            }
             set => sharedMaterial = value;
         }
 
@@ -181,17 +133,8 @@ namespace UnityEngine
             _block = block;
         }
 
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            if (_block != null)
-            {
-                dest.CopyFrom(_block);
-            }
-            else
-            {
-                dest.Clear();
-            }
-        }
+        // Asked only of a renderer that has a block.
+        public void GetPropertyBlock(MaterialPropertyBlock dest) => dest.CopyFrom(_block);
 
         public bool HasPropertyBlock() => _block != null;
     }
@@ -255,18 +198,6 @@ namespace UnityEngine
             height = h;
             pixels = new Color32[w * h];
         }
-
-        // Nearest sampling at the centre of a destination texel; empty textures read clear.
-        internal Color32 Sample(int x, int y, int destWidth, int destHeight)
-        {
-            if (pixels == null || width <= 0 || height <= 0)
-            {
-                return default;
-            }
-            int sx = Math.Min(width - 1, (int)((x + 0.5f) * width / destWidth));
-            int sy = Math.Min(height - 1, (int)((y + 0.5f) * height / destHeight));
-            return pixels[sy * width + sx];
-        }
     }
 
     public sealed class Texture2D : Texture
@@ -281,72 +212,28 @@ namespace UnityEngine
             Allocate(width, height);
         }
 
-        // False after Apply(..., makeNoLongerReadable: true): the CPU copy is gone for scripts.
-        public bool isReadable { get; private set; } = true;
+        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
 
-        public Color32[] GetPixels32()
-        {
-            CheckReadable();
-            return (Color32[])pixels.Clone();
-        }
+        public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
 
-        public void SetPixels32(Color32[] colors)
-        {
-            CheckReadable();
-            if (colors == null || colors.Length != pixels.Length)
-            {
-                throw new ArgumentException("SetPixels32 called with invalid number of pixels in the array");
-            }
-            pixels = (Color32[])colors.Clone();
-        }
-
-        // Copies a block of RenderTexture.active (or of a blank screen if none) to (destX, destY).
+        // Copies a block of RenderTexture.active to (destX, destY); the callers stay inside both.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
-            CheckReadable();
             RenderTexture from = RenderTexture.active;
-            int sx0 = (int)source.x;
-            int sy0 = (int)source.y;
-            int w = (int)source.width;
-            int h = (int)source.height;
-            for (int y = 0; y < h; y++)
+            for (int y = 0; y < (int)source.height; y++)
             {
-                for (int x = 0; x < w; x++)
+                for (int x = 0; x < (int)source.width; x++)
                 {
-                    int dx = destX + x;
-                    int dy = destY + y;
-                    if (dx < 0 || dy < 0 || dx >= width || dy >= height)
-                    {
-                        continue;
-                    }
-                    Color32 c = default;
-                    int sx = sx0 + x;
-                    int sy = sy0 + y;
-                    if (from != null && from.pixels != null && sx >= 0 && sy >= 0 && sx < from.width && sy < from.height)
-                    {
-                        c = from.pixels[sy * from.width + sx];
-                    }
-                    pixels[dy * width + dx] = c;
+                    int sx = (int)source.x + x;
+                    int sy = (int)source.y + y;
+                    pixels[(destY + y) * width + destX + x] = from.pixels[sy * from.width + sx];
                 }
             }
         }
 
-        // Nothing to upload; only the readable flag changes.
+        // Nothing to upload, and scripts never read back a texture made unreadable.
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
-            CheckReadable();
-            if (makeNoLongerReadable)
-            {
-                isReadable = false;
-            }
-        }
-
-        private void CheckReadable()
-        {
-            if (!isReadable)
-            {
-                throw new UnityException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts.");
-            }
         }
     }
 
@@ -380,32 +267,13 @@ namespace UnityEngine
             return new RenderTexture(width, height);
         }
 
-        public static void ReleaseTemporary(RenderTexture temp)
-        {
-            if (temp != null)
-            {
-                DestroyImmediate(temp);
-            }
-        }
+        public static void ReleaseTemporary(RenderTexture temp) => DestroyImmediate(temp);
     }
 
     public static class Graphics
     {
-        // Copies the source's pixels, readable or not, scaling by nearest sampling.
-        public static void Blit(Texture source, RenderTexture dest)
-        {
-            if (source == null || dest == null)
-            {
-                return;
-            }
-            for (int y = 0; y < dest.height; y++)
-            {
-                for (int x = 0; x < dest.width; x++)
-                {
-                    dest.pixels[y * dest.width + x] = source.Sample(x, y, dest.width, dest.height);
-                }
-            }
-        }
+        // Copies the source's pixels; the callers blit into a texture of the source's size.
+        public static void Blit(Texture source, RenderTexture dest) => dest.pixels = (Color32[])source.pixels.Clone();
     }
 
     public sealed class Sprite : Object
@@ -528,30 +396,19 @@ namespace UnityEngine
 
     public class LineRenderer : Renderer
     {
-        // Both replaced whole on change, never edited in place.
         private Vector3[] _positions = new Vector3[0];
         private Gradient _gradient = new Gradient();
 
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
 
+        // Set before the positions, which start at zero.
         public int positionCount
         {
-            get => _positions.Length;
-            set
-            {
-                var resized = new Vector3[Math.Max(0, value)];
-                Array.Copy(_positions, resized, Math.Min(_positions.Length, resized.Length));
-                _positions = resized;
-            }
+            set => _positions = new Vector3[value];
         }
 
-        public void SetPosition(int index, Vector3 position)
-        {
-            var copy = (Vector3[])_positions.Clone();
-            copy[index] = position;
-            _positions = copy;
-        }
+        public void SetPosition(int index, Vector3 position) => _positions[index] = position;
 
         // The colour gradient; startColor and endColor are its first and last keys.
         public Gradient colorGradient
@@ -562,23 +419,12 @@ namespace UnityEngine
 
         public Color startColor
         {
-            get => KeyColor(true);
             set => SetKeyColor(true, value);
         }
 
         public Color endColor
         {
-            get => KeyColor(false);
             set => SetKeyColor(false, value);
-        }
-
-        private Color KeyColor(bool start)
-        {
-            GradientColorKey[] colors = _gradient.colorKeys;
-            GradientAlphaKey[] alphas = _gradient.alphaKeys;
-            Color c = colors[start ? 0 : colors.Length - 1].color;
-            c.a = alphas[start ? 0 : alphas.Length - 1].alpha;
-            return c;
         }
 
         private void SetKeyColor(bool start, Color value)

@@ -94,7 +94,10 @@ namespace UnityEngine
                 rotation = worldRotation;
                 localScale = parent == null ? worldScale : Divide(worldScale, parent.lossyScale);
             }
-            Engine.ActiveChanged(gameObject, was);
+            if (!was)
+            {
+                Engine.Activate(gameObject);
+            }
         }
 
         public int childCount => children.Count;

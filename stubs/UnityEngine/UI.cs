@@ -7,83 +7,33 @@ using UnityEngine.Events;
 namespace UnityEngine
 {
     // Anchors, pivot, anchoredPosition and sizeDelta are the stored layout. localPosition
-    // follows from them and the parent's rect; a localPosition written through Transform
-    // members (position, SetParent keeping world pose...) is taken back as anchoredPosition.
+    // follows from them and the parent's rect when the world corners are asked for.
     public sealed class RectTransform : Transform
     {
-        private Vector2 _anchorMin = new Vector2(0.5f, 0.5f);
-        private Vector2 _anchorMax = new Vector2(0.5f, 0.5f);
-        private Vector2 _pivot = new Vector2(0.5f, 0.5f);
-        private Vector2 _anchoredPosition;
-        private Vector2 _sizeDelta = new Vector2(100f, 100f);
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
 
-        // The localPosition this class last wrote, to notice writes from elsewhere.
-        private Vector3 _written;
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
 
-        public Vector2 anchorMin
-        {
-            get => _anchorMin;
-            set => Change(() => _anchorMin = value);
-        }
-
-        public Vector2 anchorMax
-        {
-            get => _anchorMax;
-            set => Change(() => _anchorMax = value);
-        }
-
-        public Vector2 pivot
-        {
-            get => _pivot;
-            set => Change(() => _pivot = value);
-        }
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
 
         // The pivot's position relative to the point of the anchor area at the pivot.
-        public Vector2 anchoredPosition
-        {
-            get
-            {
-                TakeExternal();
-                return _anchoredPosition;
-            }
-            set => Change(() => _anchoredPosition = value);
-        }
+        public Vector2 anchoredPosition { get; set; }
 
         // The rect's size minus the anchor area's size.
-        public Vector2 sizeDelta
-        {
-            get => _sizeDelta;
-            set => Change(() => _sizeDelta = value);
-        }
+        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
 
         // Lower-left corner relative to the lower-left anchor.
         public Vector2 offsetMin
         {
-            get
-            {
-                Vector2 p = anchoredPosition;
-                return new Vector2(p.x - _pivot.x * _sizeDelta.x, p.y - _pivot.y * _sizeDelta.y);
-            }
-            set
-            {
-                Vector2 max = offsetMax;
-                Change(() => SetOffsets(value, max));
-            }
+            get => new Vector2(anchoredPosition.x - pivot.x * sizeDelta.x, anchoredPosition.y - pivot.y * sizeDelta.y);
+            set => SetOffsets(value, offsetMax);
         }
 
         // Upper-right corner relative to the upper-right anchor.
         public Vector2 offsetMax
         {
-            get
-            {
-                Vector2 p = anchoredPosition;
-                return new Vector2(p.x + (1f - _pivot.x) * _sizeDelta.x, p.y + (1f - _pivot.y) * _sizeDelta.y);
-            }
-            set
-            {
-                Vector2 min = offsetMin;
-                Change(() => SetOffsets(min, value));
-            }
+            get => new Vector2(anchoredPosition.x + (1f - pivot.x) * sizeDelta.x, anchoredPosition.y + (1f - pivot.y) * sizeDelta.y);
+            set => SetOffsets(offsetMin, value);
         }
 
         // In local space, relative to the pivot. A RectTransform without a RectTransform
@@ -92,37 +42,21 @@ namespace UnityEngine
         {
             get
             {
-                Vector2 size = _sizeDelta;
+                Vector2 size = sizeDelta;
                 if (parentRef is RectTransform parent)
                 {
                     Rect p = parent.rect;
-                    size.x += (_anchorMax.x - _anchorMin.x) * p.width;
-                    size.y += (_anchorMax.y - _anchorMin.y) * p.height;
+                    size.x += (anchorMax.x - anchorMin.x) * p.width;
+                    size.y += (anchorMax.y - anchorMin.y) * p.height;
                 }
-                return new Rect(-_pivot.x * size.x, -_pivot.y * size.y, size.x, size.y);
+                return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
         }
 
         // Bottom-left, top-left, top-right, bottom-right, in world space.
         public void GetWorldCorners(Vector3[] fourCornersArray)
         {
-            if (fourCornersArray == null || fourCornersArray.Length < 4)
-            {
-                return;
-            }
-            var chain = new List<RectTransform>();
-            for (Transform t = this; t != null; t = t.parentRef)
-            {
-                if (t is RectTransform rt)
-                {
-                    chain.Insert(0, rt);
-                }
-            }
-            foreach (RectTransform rt in chain)
-            {
-                rt.TakeExternal();
-                rt.Write();
-            }
+            Place();
             Rect r = rect;
             fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0f));
             fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
@@ -133,7 +67,7 @@ namespace UnityEngine
         // Adds a RectTransform in place of the plain Transform (as Unity's RequireComponent does).
         internal static void Require(GameObject go)
         {
-            if (go != null && !(go.transform is RectTransform))
+            if (!(go.transform is RectTransform))
             {
                 go.AddComponent(typeof(RectTransform));
             }
@@ -141,73 +75,24 @@ namespace UnityEngine
 
         private void SetOffsets(Vector2 min, Vector2 max)
         {
-            _sizeDelta = max - min;
-            _anchoredPosition = new Vector2(min.x + _pivot.x * _sizeDelta.x, min.y + _pivot.y * _sizeDelta.y);
+            sizeDelta = max - min;
+            anchoredPosition = new Vector2(min.x + pivot.x * sizeDelta.x, min.y + pivot.y * sizeDelta.y);
         }
 
-        // Applies one layout change, then places this transform and its RectTransform children.
-        private void Change(System.Action edit)
+        // Sets localPosition from the layout, for this transform and its RectTransform parents.
+        private void Place()
         {
-            TakeExternalBelow(this);
-            edit();
-            Refresh(this);
-        }
-
-        private static void TakeExternalBelow(RectTransform rt)
-        {
-            rt.TakeExternal();
-            foreach (Transform child in rt.children)
+            Vector2 reference = Vector2.zero;
+            if (parentRef is RectTransform parent)
             {
-                if (child is RectTransform c)
-                {
-                    TakeExternalBelow(c);
-                }
+                parent.Place();
+                // The point of the parent's rect that anchoredPosition is measured from.
+                Rect p = parent.rect;
+                float ax = anchorMin.x + (anchorMax.x - anchorMin.x) * pivot.x;
+                float ay = anchorMin.y + (anchorMax.y - anchorMin.y) * pivot.y;
+                reference = new Vector2(p.x + ax * p.width, p.y + ay * p.height);
             }
-        }
-
-        private static void Refresh(RectTransform rt)
-        {
-            rt.Write();
-            foreach (Transform child in rt.children)
-            {
-                if (child is RectTransform c)
-                {
-                    Refresh(c);
-                }
-            }
-        }
-
-        // The point of the parent's rect that anchoredPosition is measured from.
-        private Vector2 AnchorReference()
-        {
-            if (!(parentRef is RectTransform parent))
-            {
-                return Vector2.zero;
-            }
-            Rect p = parent.rect;
-            float ax = _anchorMin.x + (_anchorMax.x - _anchorMin.x) * _pivot.x;
-            float ay = _anchorMin.y + (_anchorMax.y - _anchorMin.y) * _pivot.y;
-            return new Vector2(p.x + ax * p.width, p.y + ay * p.height);
-        }
-
-        // A localPosition written from elsewhere becomes the new anchoredPosition.
-        private void TakeExternal()
-        {
-            Vector3 local = localPosition;
-            if (local.x != _written.x || local.y != _written.y)
-            {
-                Vector2 reference = AnchorReference();
-                _anchoredPosition = new Vector2(local.x - reference.x, local.y - reference.y);
-                _written = local;
-            }
-        }
-
-        private void Write()
-        {
-            Vector2 reference = AnchorReference();
-            Vector3 local = new Vector3(reference.x + _anchoredPosition.x, reference.y + _anchoredPosition.y, localPosition.z);
-            localPosition = local;
-            _written = local;
+            localPosition = new Vector3(reference.x + anchoredPosition.x, reference.y + anchoredPosition.y, localPosition.z);
         }
     }
 
@@ -411,29 +296,13 @@ namespace UnityEngine.EventSystems
 {
     public class EventSystem : MonoBehaviour
     {
-        // Enabled EventSystems in the order they were enabled.
-        private static readonly List<EventSystem> Enabled = new List<EventSystem>();
-
-        // The last enabled EventSystem, or null.
-        public static EventSystem current
-        {
-            get
-            {
-                Enabled.RemoveAll(e => e == null);
-                return Enabled.Count > 0 ? Enabled[Enabled.Count - 1] : null;
-            }
-        }
+        // The last one to wake.
+        public static EventSystem current { get; private set; }
 
         public GameObject currentSelectedGameObject { get; private set; }
 
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
 
-        private void OnEnable()
-        {
-            Enabled.Remove(this);
-            Enabled.Add(this);
-        }
-
-        private void OnDisable() => Enabled.Remove(this);
+        private void Awake() => current = this;
     }
 }
