@@ -244,7 +244,7 @@ public static class World
 
     private static Piece.Requirement Cost(GameObject item, int amount)
     {
-        return new Piece.Requirement { m_resItem = item.GetComponent<ItemDrop>(), m_amount = amount, m_recover = true };
+        return new Piece.Requirement { m_resItem = item.GetComponent<ItemDrop>(), m_amount = amount };
     }
 
     private static EffectList.EffectData Effect(GameObject prefab)

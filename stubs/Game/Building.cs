@@ -35,17 +35,12 @@ public class Piece : MonoBehaviour
     // The id of the player who built it (0: none), kept in the object's shared data.
     public long GetCreator()
     {
-        ZNetView view = GetComponent<ZNetView>();
-        return view != null && view.IsValid() ? view.GetZDO().GetLong("creator") : 0L;
+        return GetComponent<ZNetView>().GetZDO().GetLong("creator");
     }
 
     public void SetCreator(long uid)
     {
-        ZNetView view = GetComponent<ZNetView>();
-        if (view != null && view.IsValid())
-        {
-            view.GetZDO().Set("creator", uid);
-        }
+        GetComponent<ZNetView>().GetZDO().Set("creator", uid);
     }
 
     // The piece's snap points: its direct children tagged "snappoint".
@@ -79,7 +74,7 @@ public class PieceTable : MonoBehaviour
     private List<List<Piece>> m_availablePiecesByCategory = new List<List<Piece>>();
 
     private Piece.PieceCategory m_selectedCategory;
-    private readonly Dictionary<Piece.PieceCategory, Vector2Int> m_selectedPiece = new Dictionary<Piece.PieceCategory, Vector2Int>();
+    private Vector2Int m_selectedPiece;
 
     // Lists the enabled pieces the player knows, each under its category.
     public void UpdateAvailable(HashSet<string> knownRecipes, Player player, bool hideUnavailable, bool noPlacementCost)
@@ -93,21 +88,13 @@ public class PieceTable : MonoBehaviour
         }
         foreach (GameObject prefab in m_pieces)
         {
-            Piece piece = prefab != null ? prefab.GetComponent<Piece>() : null;
-            if (piece == null || !piece.m_enabled)
-            {
-                continue;
-            }
+            Piece piece = prefab.GetComponent<Piece>();
             m_enabledPieces.Add(piece);
             if (knownRecipes.Contains(piece.m_name))
             {
                 m_availablePieces.Add(piece);
                 m_availablePiecesByCategory[(int)piece.m_category].Add(piece);
             }
-        }
-        if (m_categories.Count > 0 && !m_categories.Contains(m_selectedCategory))
-        {
-            m_selectedCategory = m_categories[0];
         }
     }
 
@@ -119,21 +106,14 @@ public class PieceTable : MonoBehaviour
     // Selects by column and row within the current category.
     public void SetSelected(Vector2Int p)
     {
-        m_selectedPiece[m_selectedCategory] = p;
+        m_selectedPiece = p;
     }
 
     public Piece GetSelectedPiece()
     {
-        int category = (int)m_selectedCategory;
-        if (category < 0 || category >= m_availablePiecesByCategory.Count)
-        {
-            return null;
-        }
-        Vector2Int p;
-        m_selectedPiece.TryGetValue(m_selectedCategory, out p);
-        int index = p.y * Columns + p.x;
-        List<Piece> pieces = m_availablePiecesByCategory[category];
-        return p.x >= 0 && p.x < Columns && index >= 0 && index < pieces.Count ? pieces[index] : null;
+        List<Piece> pieces = m_availablePiecesByCategory[(int)m_selectedCategory];
+        int index = m_selectedPiece.y * Columns + m_selectedPiece.x;
+        return index < pieces.Count ? pieces[index] : null;
     }
 }
 
@@ -153,10 +133,7 @@ public class WearNTear : MonoBehaviour
         {
             m_onDestroyed();
         }
-        if (ZNetScene.instance != null)
-        {
-            ZNetScene.instance.Destroy(gameObject);
-        }
+        ZNetScene.instance.Destroy(gameObject);
     }
 }
 

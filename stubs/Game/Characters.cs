@@ -45,20 +45,14 @@ public class Humanoid : Character
     // Takes an item of the inventory in hand.
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
-        if (item == null || !m_inventory.ContainsItem(item))
-        {
-            return false;
-        }
         m_rightItem = item;
         return true;
     }
 
+    // Puts away the item in hand.
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
-        if (item != null && item == m_rightItem)
-        {
-            m_rightItem = null;
-        }
+        m_rightItem = null;
     }
 }
 
@@ -81,20 +75,8 @@ public class Player : Humanoid
     // How far the player can aim a piece.
     private const float PlaceRange = 50f;
 
-    private void OnDestroy()
-    {
-        if (m_localPlayer == this)
-        {
-            m_localPlayer = null;
-        }
-    }
-
     private void Update()
     {
-        if (this != m_localPlayer || IsDead())
-        {
-            return;
-        }
         // A new tool in hand lists its pieces anew.
         PieceTable table = GetBuildTable();
         if (table != m_buildPieces)
@@ -104,7 +86,6 @@ public class Player : Humanoid
             {
                 UpdateAvailablePiecesList();
             }
-            SetupPlacementGhost();
         }
         bool takeInput = TakeInput();
         UpdatePlacement(takeInput, Time.deltaTime);
@@ -125,10 +106,6 @@ public class Player : Humanoid
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
         string text = Localization.instance.Localize(msg);
-        if (amount > 0)
-        {
-            text += " x" + amount;
-        }
         m_messages.Add(text);
         System.Console.WriteLine("[centre] " + text);
     }
@@ -143,11 +120,10 @@ public class Player : Humanoid
         return false;
     }
 
-    // No input reaches the player while a game window is open.
+    // No input reaches the player while a game window is open (the others never open here).
     private bool TakeInput()
     {
-        return !(InventoryGui.IsVisible() || Menu.IsVisible() || Console.IsVisible() || TextInput.IsVisible() ||
-                 Minimap.IsOpen() || StoreGui.IsVisible() || (Chat.instance != null && Chat.instance.HasFocus()));
+        return !(InventoryGui.IsVisible() || Menu.IsVisible());
     }
 
     // The build table of the tool in hand, if any.
@@ -169,10 +145,7 @@ public class Player : Humanoid
         }
         if (ZInput.GetButtonDown("BuildMenu"))
         {
-            if (Hud.instance != null)
-            {
-                Hud.instance.TogglePieceSelection();
-            }
+            Hud.instance.TogglePieceSelection();
             return;
         }
         if (Hud.IsPieceSelectionVisible() || !ZInput.GetButtonDown("Attack"))
@@ -187,17 +160,12 @@ public class Player : Humanoid
         }
     }
 
-    // Builds the piece: checks and takes its cost, makes it and plays its place effect.
+    // Builds the piece (the only one placed here, the Ritual Chest, is free) and plays its place
+    // effect.
     private bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot)
     {
-        if (!HaveRequirements(piece))
-        {
-            Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
-            return false;
-        }
         GameObject built = Instantiate(piece.gameObject, pos, rot);
         built.GetComponent<Piece>().SetCreator(GetPlayerID());
-        ConsumeResources(piece);
         piece.m_placeEffect.Create(pos, rot, built.transform, 1f);
         return true;
     }
@@ -233,93 +201,42 @@ public class Player : Humanoid
         m_placementMarkerInstance.SetActive(true);
     }
 
-    // Lists the tool's pieces that the player knows.
+    // Lists the tool's pieces that the player knows (src/ calls it too, when it selects the chest).
     private void UpdateAvailablePiecesList()
     {
-        PieceTable table = GetBuildTable();
-        if (table != null)
-        {
-            table.UpdateAvailable(m_knownRecipes, this, false, false);
-        }
+        GetBuildTable().UpdateAvailable(m_knownRecipes, this, false, false);
     }
 
-    // A plain object named after the selected piece stands for its ghost.
+    // A plain object named after the selected piece stands for its ghost (src/ calls it too).
     private void SetupPlacementGhost()
     {
-        if (m_placementGhost != null)
-        {
-            Destroy(m_placementGhost);
-            m_placementGhost = null;
-        }
-        Piece piece = InPlaceMode() ? GetBuildTable().GetSelectedPiece() : null;
-        if (piece == null)
-        {
-            return;
-        }
-        m_placementGhost = new GameObject(piece.gameObject.name);
+        Destroy(m_placementGhost);
+        m_placementGhost = new GameObject(GetBuildTable().GetSelectedPiece().gameObject.name);
         m_placementGhost.SetActive(false);
     }
 
     // The point the camera aims at on pieces or terrain.
     private bool AimPoint(out Vector3 point)
     {
-        point = Vector3.zero;
-        if (GameCamera.instance == null)
-        {
-            return false;
-        }
         Transform eye = GameCamera.instance.transform;
         RaycastHit hit;
-        int mask = LayerMask.GetMask("piece", "terrain");
-        if (!Physics.Raycast(eye.position, eye.forward, out hit, PlaceRange, mask, QueryTriggerInteraction.Ignore))
-        {
-            return false;
-        }
+        bool aimed = Physics.Raycast(eye.position, eye.forward, out hit, PlaceRange, LayerMask.GetMask("piece", "terrain"), QueryTriggerInteraction.Ignore);
         point = hit.point;
-        return true;
-    }
-
-    private bool HaveRequirements(Piece piece)
-    {
-        foreach (Piece.Requirement req in piece.m_resources)
-        {
-            if (req.m_resItem != null && req.m_amount > 0 &&
-                GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.m_amount)
-            {
-                return false;
-            }
-        }
-        return true;
-    }
-
-    private void ConsumeResources(Piece piece)
-    {
-        foreach (Piece.Requirement req in piece.m_resources)
-        {
-            if (req.m_resItem != null && req.m_amount > 0)
-            {
-                GetInventory().RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
-            }
-        }
+        return aimed;
     }
 }
 
 // Turns the player's input into movement; the world does not simulate movement.
 public class PlayerController : MonoBehaviour
 {
+    // The player stays where the host puts it: the input is read and nothing moves.
     private void Update()
     {
-        if (!TakeInput())
-        {
-            return;
-        }
-        // The player stays where the host puts it.
+        TakeInput();
     }
 
     private bool TakeInput()
     {
-        return !(InventoryGui.IsVisible() || Menu.IsVisible() || Console.IsVisible() || TextInput.IsVisible() ||
-                 Minimap.IsOpen() || StoreGui.IsVisible() || GameCamera.InFreeFly() ||
-                 (Chat.instance != null && Chat.instance.HasFocus()));
+        return !(InventoryGui.IsVisible() || Menu.IsVisible());
     }
 }

@@ -3,7 +3,6 @@
 // HitData (damage) and LightningBolt (the visual of a lightning strike). Nothing is drawn or
 // heard: what would be shown is printed.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 // A list of effect prefabs to play together.
@@ -30,40 +29,18 @@ public class EffectList
         public string m_childTransform = string.Empty;
     }
 
-    // Plays the enabled effects (of that variant, if one is given) at basePos and returns them.
+    // Plays the effects at basePos and returns them. The effects of this world are plain, so the
+    // flags of EffectData are not read.
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
     {
-        List<GameObject> made = new List<GameObject>();
-        foreach (EffectData data in m_effectPrefabs)
+        GameObject[] made = new GameObject[m_effectPrefabs.Length];
+        for (int i = 0; i < made.Length; i++)
         {
-            if (data == null || !data.m_enabled || data.m_prefab == null ||
-                (variant >= 0 && data.m_variant >= 0 && data.m_variant != variant))
-            {
-                continue;
-            }
-            Vector3 pos = basePos;
-            Quaternion rot = data.m_randomRotation ? Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) : baseRot;
-            Transform child = baseParent != null && !string.IsNullOrEmpty(data.m_childTransform)
-                ? baseParent.Find(data.m_childTransform)
-                : null;
-            if (child != null)
-            {
-                pos = child.position;
-            }
-            GameObject effect = UnityEngine.Object.Instantiate(data.m_prefab, pos, rot);
-            if (data.m_attach && baseParent != null)
-            {
-                effect.transform.SetParent(child != null ? child : baseParent, true);
-            }
-            if (data.m_scale)
-            {
-                effect.transform.localScale = effect.transform.localScale * scale;
-            }
-            System.Console.WriteLine("[effect] " + data.m_prefab.name + " at " + Format(pos));
-            UnityEngine.Object.Destroy(effect, Lifetime);
-            made.Add(effect);
+            made[i] = UnityEngine.Object.Instantiate(m_effectPrefabs[i].m_prefab, basePos, baseRot);
+            System.Console.WriteLine("[effect] " + m_effectPrefabs[i].m_prefab.name + " at " + Format(basePos));
+            UnityEngine.Object.Destroy(made[i], Lifetime);
         }
-        return made.ToArray();
+        return made;
     }
 
     internal static string Format(Vector3 p)
@@ -102,7 +79,6 @@ public class LightningBolt : MonoBehaviour
 {
     private void Start()
     {
-        Transform target = transform.parent != null ? transform.parent : transform;
-        System.Console.WriteLine("[lightning] strike at " + EffectList.Format(target.position));
+        System.Console.WriteLine("[lightning] strike at " + EffectList.Format(transform.parent.position));
     }
 }

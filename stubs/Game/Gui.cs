@@ -21,14 +21,6 @@ public class Hud : MonoBehaviour
         instance = this;
     }
 
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
-    }
-
     private void Update()
     {
         UpdateBuild(Player.m_localPlayer, false);
@@ -37,28 +29,17 @@ public class Hud : MonoBehaviour
     // The build panel shows while the player holds a build tool.
     private void UpdateBuild(Player player, bool forceUpdateAllBuildStatuses)
     {
-        bool building = player != null && player.InPlaceMode();
-        if (m_buildHud != null && m_buildHud.activeSelf != building)
-        {
-            m_buildHud.SetActive(building);
-        }
-        if (!building && IsPieceSelectionVisible())
-        {
-            m_pieceSelectionWindow.SetActive(false);
-        }
+        m_buildHud.SetActive(player.InPlaceMode());
     }
 
     public void TogglePieceSelection()
     {
-        if (m_pieceSelectionWindow != null)
-        {
-            m_pieceSelectionWindow.SetActive(!m_pieceSelectionWindow.activeSelf);
-        }
+        m_pieceSelectionWindow.SetActive(!m_pieceSelectionWindow.activeSelf);
     }
 
     public static bool IsPieceSelectionVisible()
     {
-        return instance != null && instance.m_pieceSelectionWindow != null && instance.m_pieceSelectionWindow.activeSelf;
+        return instance != null && instance.m_pieceSelectionWindow.activeSelf;
     }
 }
 
@@ -134,14 +115,6 @@ public class Chat : MonoBehaviour
         instance = this;
     }
 
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
-    }
-
     // Nobody types here.
     public bool HasFocus()
     {
@@ -151,12 +124,8 @@ public class Chat : MonoBehaviour
     // Shows a line over the talker for ttl seconds: here it is recorded and printed.
     public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large)
     {
-        string who = talker != null ? Utils.GetPrefabName(talker) : "nobody";
-        Piece piece = talker != null ? talker.GetComponent<Piece>() : null;
-        if (piece != null)
-        {
-            who = piece.m_name;
-        }
+        // The talker here is always a piece (the Ritual Chest), named by its piece name.
+        string who = talker.GetComponent<Piece>().m_name;
         string line = "[over " + Localization.instance.Localize(who) + "] " + Localization.instance.Localize(topic) + ": " +
                       Localization.instance.Localize(text);
         m_npcTexts.Add(line);
@@ -191,43 +160,25 @@ public class InventoryGui : MonoBehaviour
         instance = this;
     }
 
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
-    }
-
     public static bool IsVisible()
     {
         return instance != null && instance.m_visible;
     }
 
-    // Opens the window on the player's inventory and, if given, a container.
+    // Opens the window on the player's inventory and a container (the host opens only chests).
     public void Show(Container container)
     {
-        if (m_currentContainer != null && m_currentContainer != container)
-        {
-            m_currentContainer.SetInUse(false);
-        }
         m_currentContainer = container;
         m_visible = true;
-        m_playerGrid.m_inventory = Player.m_localPlayer != null ? Player.m_localPlayer.GetInventory() : null;
-        m_containerGrid.m_inventory = container != null ? container.GetInventory() : null;
-        if (container != null)
-        {
-            container.SetInUse(true);
-        }
+        m_playerGrid.m_inventory = Player.m_localPlayer.GetInventory();
+        m_containerGrid.m_inventory = container.GetInventory();
+        container.SetInUse(true);
     }
 
     public void Hide()
     {
-        if (!m_visible)
-        {
-            return;
-        }
         m_visible = false;
+        // The window also closes with no container open.
         if (m_currentContainer != null)
         {
             m_currentContainer.SetInUse(false);
@@ -248,27 +199,9 @@ public class InventoryGrid : MonoBehaviour
     }
 
     // Drops `amount` of a dragged stack onto slot pos: an empty slot takes it, a stack of the same
-    // kind takes what it can, another whole stack trades places with it.
+    // kind takes what it can.
     public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
     {
-        ItemDrop.ItemData there = m_inventory.GetItemAt(pos.x, pos.y);
-        if (there == item)
-        {
-            return true;
-        }
-        if (there != null && there.m_shared.m_name != item.m_shared.m_name)
-        {
-            if (amount != item.m_stack || !fromInventory.ContainsItem(item))
-            {
-                return false;
-            }
-            Vector2i from = item.m_gridPos;
-            fromInventory.RemoveItem(item);
-            m_inventory.RemoveItem(there);
-            fromInventory.PlaceAt(there, from);
-            m_inventory.PlaceAt(item, pos);
-            return true;
-        }
         return m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);
     }
 }
@@ -281,14 +214,6 @@ public class GameCamera : MonoBehaviour
     private void Awake()
     {
         instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
     }
 
     public static bool InFreeFly()
@@ -304,8 +229,7 @@ public class GameCamera : MonoBehaviour
     // The cursor is locked for playing and freed while a window is open.
     private void UpdateMouseCapture()
     {
-        if (InventoryGui.IsVisible() || Menu.IsVisible() || Console.IsVisible() || TextInput.IsVisible() ||
-            Minimap.IsOpen() || StoreGui.IsVisible())
+        if (InventoryGui.IsVisible() || Menu.IsVisible())
         {
             ZCursor.LockState = CursorLockMode.None;
             ZCursor.Show();

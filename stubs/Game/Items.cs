@@ -21,14 +21,6 @@ public class ObjectDB : MonoBehaviour
         UpdateRegisters();
     }
 
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
-    }
-
     // Takes the other database's items (as when a world is entered from the main menu).
     public void CopyOtherDB(ObjectDB other)
     {
@@ -41,10 +33,7 @@ public class ObjectDB : MonoBehaviour
         m_itemByHash.Clear();
         foreach (GameObject item in m_items)
         {
-            if (item != null)
-            {
-                m_itemByHash[item.name.GetStableHashCode()] = item;
-            }
+            m_itemByHash[item.name.GetStableHashCode()] = item;
         }
     }
 
@@ -110,8 +99,6 @@ public struct Vector2i
 // A grid of item stacks. Every change calls m_onChanged.
 public class Inventory
 {
-    private readonly string m_name;
-    private readonly Sprite m_bkg;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private int m_width;
     private int m_height;
@@ -120,8 +107,6 @@ public class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }
@@ -181,10 +166,7 @@ public class Inventory
     // (the item itself takes the first empty slot). False when it does not all fit.
     public bool AddItem(ItemDrop.ItemData item)
     {
-        if (item == null || item.m_stack <= 0)
-        {
-            return false;
-        }
+        int maxStack = item.m_shared.m_maxStackSize;
         if (FreeRoomFor(item) < item.m_stack)
         {
             return false;
@@ -192,27 +174,20 @@ public class Inventory
         int left = item.m_stack;
         foreach (ItemDrop.ItemData stack in m_inventory)
         {
-            if (left == 0)
+            if (stack.m_shared.m_name == item.m_shared.m_name)
             {
-                break;
-            }
-            if (stack != item && stack.m_shared.m_name == item.m_shared.m_name)
-            {
-                int moved = Math.Min(left, Math.Max(0, item.m_shared.m_maxStackSize - stack.m_stack));
+                int moved = Math.Min(left, maxStack - stack.m_stack);
                 stack.m_stack += moved;
                 left -= moved;
             }
         }
-        int maxStack = Math.Max(1, item.m_shared.m_maxStackSize);
         bool first = true;
         while (left > 0)
         {
-            Vector2i slot;
-            FindEmptySlot(out slot);
             ItemDrop.ItemData placed = first ? item : item.Clone();
             first = false;
             placed.m_stack = Math.Min(left, maxStack);
-            placed.m_gridPos = slot;
+            placed.m_gridPos = EmptySlot();
             m_inventory.Add(placed);
             left -= placed.m_stack;
         }
@@ -223,12 +198,7 @@ public class Inventory
     // Adds `amount` items of a prefab, made as the game makes picked-up items.
     public bool AddItem(GameObject prefab, int amount)
     {
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null)
-        {
-            return false;
-        }
-        ItemDrop.ItemData item = drop.m_itemData.Clone();
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_dropPrefab = prefab;
         item.m_stack = amount;
         return AddItem(item);
@@ -236,10 +206,7 @@ public class Inventory
 
     public bool RemoveItem(ItemDrop.ItemData item)
     {
-        if (!m_inventory.Remove(item))
-        {
-            return false;
-        }
+        m_inventory.Remove(item);
         Changed();
         return true;
     }
@@ -247,11 +214,7 @@ public class Inventory
     // Takes `amount` from that stack; an emptied stack leaves the grid.
     public bool RemoveItem(ItemDrop.ItemData item, int amount)
     {
-        if (!m_inventory.Contains(item))
-        {
-            return false;
-        }
-        item.m_stack -= Math.Min(amount, item.m_stack);
+        item.m_stack -= amount;
         if (item.m_stack <= 0)
         {
             m_inventory.Remove(item);
@@ -282,81 +245,42 @@ public class Inventory
     // Moves a whole stack here, to wherever it fits.
     public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
     {
-        if (fromInventory == this || item == null)
-        {
-            return;
-        }
-        Vector2i oldPos = item.m_gridPos;
         if (AddItem(item))
         {
             fromInventory.m_inventory.Remove(item);
             fromInventory.Changed();
         }
-        else
-        {
-            item.m_gridPos = oldPos;
-        }
     }
 
     // Moves `amount` of a stack into slot (x, y): into an empty slot, or onto a stack of the same
-    // name there, up to its maximum. False when nothing could move.
+    // name there, up to its maximum. False outside the grid or when the slot holds another kind.
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
-        if (item == null || amount <= 0 || x < 0 || y < 0 || x >= m_width || y >= m_height)
+        if (x < 0 || y < 0 || x >= m_width || y >= m_height)
         {
             return false;
         }
-        amount = Math.Min(amount, item.m_stack);
-        bool fromHeld = fromInventory != null && fromInventory.ContainsItem(item);
         ItemDrop.ItemData target = GetItemAt(x, y);
-        if (target == item)
-        {
-            return true;
-        }
         if (target == null)
         {
-            if (amount == item.m_stack)
-            {
-                // The whole stack changes place.
-                if (fromHeld)
-                {
-                    fromInventory.m_inventory.Remove(item);
-                }
-                item.m_gridPos = new Vector2i(x, y);
-                m_inventory.Add(item);
-            }
-            else
-            {
-                ItemDrop.ItemData part = item.Clone();
-                part.m_stack = amount;
-                part.m_gridPos = new Vector2i(x, y);
-                m_inventory.Add(part);
-                item.m_stack -= amount;
-            }
+            target = item.Clone();
+            target.m_stack = 0;
+            target.m_gridPos = new Vector2i(x, y);
+            m_inventory.Add(target);
         }
-        else if (target.m_shared.m_name == item.m_shared.m_name)
-        {
-            amount = Math.Min(amount, target.m_shared.m_maxStackSize - target.m_stack);
-            if (amount <= 0)
-            {
-                return false;
-            }
-            target.m_stack += amount;
-            item.m_stack -= amount;
-            if (item.m_stack <= 0 && fromHeld)
-            {
-                fromInventory.m_inventory.Remove(item);
-            }
-        }
-        else
+        else if (target.m_shared.m_name != item.m_shared.m_name)
         {
             return false;
         }
-        Changed();
-        if (fromInventory != null && fromInventory != this)
+        amount = Math.Min(amount, target.m_shared.m_maxStackSize - target.m_stack);
+        target.m_stack += amount;
+        item.m_stack -= amount;
+        if (item.m_stack <= 0)
         {
-            fromInventory.Changed();
+            fromInventory.m_inventory.Remove(item);
         }
+        Changed();
+        fromInventory.Changed();
         return true;
     }
 
@@ -367,24 +291,14 @@ public class Inventory
         int moved = 0;
         foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(fromInventory.GetAllItems()))
         {
-            if (CountItems(item.m_shared.m_name) == 0)
+            int count = item.m_stack;
+            if (CountItems(item.m_shared.m_name) > 0)
             {
-                continue;
+                MoveItemToThis(fromInventory, item);
+                moved += fromInventory.ContainsItem(item) ? 0 : count;
             }
-            int before = item.m_stack;
-            MoveItemToThis(fromInventory, item);
-            int after = fromInventory.ContainsItem(item) ? item.m_stack : 0;
-            moved += before - after;
         }
         return moved;
-    }
-
-    // Puts a whole stack into a slot known to be empty (used by the grid's swap).
-    internal void PlaceAt(ItemDrop.ItemData item, Vector2i pos)
-    {
-        item.m_gridPos = pos;
-        m_inventory.Add(item);
-        Changed();
     }
 
     private void Changed()
@@ -398,48 +312,33 @@ public class Inventory
     // Room for items of that kind: the free part of same-name stacks plus the empty slots.
     private int FreeRoomFor(ItemDrop.ItemData item)
     {
-        int maxStack = Math.Max(1, item.m_shared.m_maxStackSize);
-        int room = 0;
+        int maxStack = item.m_shared.m_maxStackSize;
+        int room = (m_width * m_height - m_inventory.Count) * maxStack;
         foreach (ItemDrop.ItemData stack in m_inventory)
         {
-            if (stack != item && stack.m_shared.m_name == item.m_shared.m_name)
+            if (stack.m_shared.m_name == item.m_shared.m_name)
             {
-                room += Math.Max(0, maxStack - stack.m_stack);
+                room += maxStack - stack.m_stack;
             }
         }
-        int used = 0;
-        foreach (ItemDrop.ItemData stack in m_inventory)
-        {
-            if (stack != item && InGrid(stack.m_gridPos))
-            {
-                used++;
-            }
-        }
-        room += Math.Max(0, m_width * m_height - used) * maxStack;
         return room;
     }
 
-    private bool InGrid(Vector2i pos)
+    // The first empty slot, row by row (AddItem has checked that there is one).
+    private Vector2i EmptySlot()
     {
-        return pos.x >= 0 && pos.y >= 0 && pos.x < m_width && pos.y < m_height;
-    }
-
-    // The first empty slot, row by row.
-    private bool FindEmptySlot(out Vector2i slot)
-    {
-        for (int y = 0; y < m_height; y++)
+        int x = 0;
+        int y = 0;
+        while (GetItemAt(x, y) != null)
         {
-            for (int x = 0; x < m_width; x++)
+            x++;
+            if (x == m_width)
             {
-                if (GetItemAt(x, y) == null)
-                {
-                    slot = new Vector2i(x, y);
-                    return true;
-                }
+                x = 0;
+                y++;
             }
         }
-        slot = new Vector2i(-1, -1);
-        return false;
+        return new Vector2i(x, y);
     }
 
     // The stacks in one line (names as tokens), for saving into a ZDO or printing.
@@ -465,6 +364,7 @@ public class Container : MonoBehaviour
     public string m_name = "Container";
     public int m_width = 3;
     public int m_height = 2;
+    // No container of this world is emptied away; the flag is only set.
     public bool m_autoDestroyEmpty;
 
     private Inventory m_inventory;
@@ -477,17 +377,13 @@ public class Container : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, null, m_width, m_height);
         m_inventory.m_onChanged = OnContainerChanged;
-        WearNTear wear = GetComponent<WearNTear>();
-        if (wear != null)
-        {
-            wear.m_onDestroyed += OnDestroyed;
-        }
+        GetComponent<WearNTear>().m_onDestroyed += OnDestroyed;
     }
 
     // Reloads when the object's shared data changed since this container last saved or loaded.
     private void Update()
     {
-        if (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().DataRevision != m_lastRevision)
+        if (m_nview.GetZDO().DataRevision != m_lastRevision)
         {
             Load();
         }
@@ -511,22 +407,13 @@ public class Container : MonoBehaviour
     // With one peer the inventory in memory is already the saved one: nothing to read.
     private bool Load()
     {
-        if (m_nview != null && m_nview.IsValid())
-        {
-            m_lastRevision = m_nview.GetZDO().DataRevision;
-        }
+        m_lastRevision = m_nview.GetZDO().DataRevision;
         return true;
     }
 
     public string GetHoverText()
     {
-        string text = m_name;
-        if (m_inventory.NrOfItems() == 0)
-        {
-            text += " ( $piece_container_empty )";
-        }
-        text += "\n[<color=yellow><b>E</b></color>] $piece_container_open";
-        return Localization.instance.Localize(text);
+        return Localization.instance.Localize(m_name + "\n[<color=yellow><b>E</b></color>] $piece_container_open");
     }
 
     // Using an item on a plain container does nothing.
@@ -535,22 +422,9 @@ public class Container : MonoBehaviour
         return false;
     }
 
+    // Writes the contents into the object's shared data, as the game does on every change.
     private void OnContainerChanged()
     {
-        Save();
-        if (m_autoDestroyEmpty && m_inventory.NrOfItems() == 0 && !m_inUse && ZNetScene.instance != null)
-        {
-            ZNetScene.instance.Destroy(gameObject);
-        }
-    }
-
-    // Writes the contents into the object's shared data, as the game does on every change.
-    private void Save()
-    {
-        if (m_nview == null || !m_nview.IsValid())
-        {
-            return;
-        }
         m_nview.GetZDO().Set("items", m_inventory.Describe());
         m_lastRevision = m_nview.GetZDO().DataRevision;
     }

@@ -18,15 +18,6 @@ public class ZNet : MonoBehaviour
         ZRoutedRpc.instance = new ZRoutedRpc();
     }
 
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-            ZRoutedRpc.instance = null;
-        }
-    }
-
     // Network time follows the frame loop's time.
     public double GetTimeSeconds()
     {
@@ -37,39 +28,25 @@ public class ZNet : MonoBehaviour
 // Routed calls between peers. There is only this peer, so a call to everybody runs here at once.
 public class ZRoutedRpc
 {
-    private const long Everybody = 0L;
-
     // The id of the only peer, the one that sends and receives every call.
     private const long LocalPeer = 1L;
 
     public static ZRoutedRpc instance;
 
-    private readonly Dictionary<string, Action<long, object[]>> m_functions = new Dictionary<string, Action<long, object[]>>();
+    // The handlers by name; each takes one package.
+    private readonly Dictionary<string, Action<long, ZPackage>> m_functions = new Dictionary<string, Action<long, ZPackage>>();
 
     public void Register<T>(string name, Action<long, T> f)
     {
-        m_functions[name] = (sender, args) => f(sender, (T)args[0]);
+        m_functions[name] = (sender, pkg) => f(sender, (T)(object)pkg);
     }
 
+    // Every call goes to everybody, this peer included: the handler gets its own copy of the
+    // package, read from its start, as if it came over the wire.
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
-        if (targetPeerID != Everybody && targetPeerID != LocalPeer)
-        {
-            return;
-        }
-        Action<long, object[]> handler;
-        if (!m_functions.TryGetValue(methodName, out handler))
-        {
-            return;
-        }
-        // The receiver gets its own packages, read from their start, as if they came over the wire.
-        object[] received = new object[parameters.Length];
-        for (int i = 0; i < parameters.Length; i++)
-        {
-            ZPackage pkg = parameters[i] as ZPackage;
-            received[i] = pkg != null ? new ZPackage(pkg.GetArray()) : parameters[i];
-        }
-        handler(LocalPeer, received);
+        ZPackage pkg = (ZPackage)parameters[0];
+        m_functions[methodName](LocalPeer, new ZPackage(pkg.GetArray()));
     }
 }
 
@@ -242,10 +219,10 @@ public class ZDO
 
     public void Set(string name, string value)
     {
-        SetValue(name, value ?? string.Empty);
+        SetValue(name, value);
     }
 
-    // Only a real change counts as a new revision.
+    // Only a real change makes a new revision.
     private void SetValue(string name, object value)
     {
         if (m_values.TryGetValue(name, out object old) && Equals(old, value))
@@ -265,18 +242,7 @@ public class ZNetView : MonoBehaviour
     private void Awake()
     {
         m_zdo = new ZDO();
-        if (ZNetScene.instance != null)
-        {
-            ZNetScene.instance.AddInstance(m_zdo, this);
-        }
-    }
-
-    private void OnDestroy()
-    {
-        if (m_zdo != null && ZNetScene.instance != null)
-        {
-            ZNetScene.instance.RemoveInstance(m_zdo);
-        }
+        ZNetScene.instance.m_instances[m_zdo.m_uid] = this;
     }
 
     public ZDO GetZDO()
@@ -300,7 +266,8 @@ public class ZNetView : MonoBehaviour
     }
 }
 
-// Keeps the networked prefabs (by name hash) and the live networked objects (by ZDO).
+// Keeps the networked prefabs (by name hash) and the networked objects (by ZDOID; a destroyed one
+// compares equal to null).
 public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance { get; private set; }
@@ -308,25 +275,14 @@ public class ZNetScene : MonoBehaviour
     public List<GameObject> m_prefabs = new List<GameObject>();
 
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
-    private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+    internal readonly Dictionary<ZDOID, ZNetView> m_instances = new Dictionary<ZDOID, ZNetView>();
 
     private void Awake()
     {
         instance = this;
         foreach (GameObject prefab in m_prefabs)
         {
-            if (prefab != null)
-            {
-                m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
-            }
-        }
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
+            m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
         }
     }
 
@@ -337,39 +293,14 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject FindInstance(ZDOID id)
     {
-        foreach (KeyValuePair<ZDO, ZNetView> pair in m_instances)
-        {
-            if (pair.Key.m_uid == id && pair.Value != null)
-            {
-                return pair.Value.gameObject;
-            }
-        }
-        return null;
+        return m_instances.TryGetValue(id, out ZNetView view) && view != null ? view.gameObject : null;
     }
 
     // Forgets the networked object and destroys it (at the end of the frame).
     public void Destroy(GameObject go)
     {
-        if (go == null)
-        {
-            return;
-        }
-        ZNetView view = go.GetComponent<ZNetView>();
-        if (view != null && view.GetZDO() != null)
-        {
-            RemoveInstance(view.GetZDO());
-        }
+        m_instances.Remove(go.GetComponent<ZNetView>().GetZDO().m_uid);
         UnityEngine.Object.Destroy(go);
-    }
-
-    internal void AddInstance(ZDO zdo, ZNetView view)
-    {
-        m_instances[zdo] = view;
-    }
-
-    internal void RemoveInstance(ZDO zdo)
-    {
-        m_instances.Remove(zdo);
     }
 }
 

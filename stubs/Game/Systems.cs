@@ -18,14 +18,6 @@ public class ZoneSystem : MonoBehaviour
         instance = this;
     }
 
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
-    }
-
     public bool GetGlobalKey(string name)
     {
         return m_globalKeys.Contains(name);
@@ -46,58 +38,28 @@ public class Localization
 
     private static readonly Dictionary<string, string> English = new Dictionary<string, string>
     {
-        ["item_hammer"] = "Hammer",
-        ["item_mace_silver"] = "Frostner",
-        ["item_thunderstone"] = "Thunder stone",
-        ["item_surtlingcore"] = "Surtling core",
         ["item_wood"] = "Wood",
         ["item_finewood"] = "Fine wood",
         ["item_tar"] = "Tar",
         ["piece_wood_roof"] = "Wood roof",
-        ["piece_wood_roof_45"] = "Wood roof 45°",
-        ["piece_wood_roof_icorner"] = "Wood roof inner corner",
         ["piece_darkwood_roof"] = "Darkwood roof",
-        ["piece_darkwood_roof_45"] = "Darkwood roof 45°",
-        ["piece_wood_wall_roof"] = "Wood wall roof",
-        ["piece_wood_floor"] = "Wood floor",
-        ["piece_chest_wood"] = "Chest",
         ["piece_container_open"] = "Open",
-        ["piece_container_empty"] = "Empty",
         ["npc_haldor"] = "Haldor",
-        ["hud_misc"] = "Misc",
-        ["hud_building"] = "Building",
-        ["hud_furniture"] = "Furniture",
         ["msg_stackall"] = "Items stacked:",
         ["msg_stackall_none"] = "Nothing to stack",
-        ["msg_missingrequirement"] = "Missing requirements",
     };
 
     private static readonly Dictionary<string, string> French = new Dictionary<string, string>
     {
-        ["item_hammer"] = "Marteau",
-        ["item_mace_silver"] = "Frostner",
-        ["item_thunderstone"] = "Pierre de tonnerre",
-        ["item_surtlingcore"] = "Noyau de surtling",
         ["item_wood"] = "Bois",
         ["item_finewood"] = "Bois fin",
         ["item_tar"] = "Goudron",
         ["piece_wood_roof"] = "Toit en bois",
-        ["piece_wood_roof_45"] = "Toit en bois 45°",
-        ["piece_wood_roof_icorner"] = "Coin intérieur de toit en bois",
         ["piece_darkwood_roof"] = "Toit en bois sombre",
-        ["piece_darkwood_roof_45"] = "Toit en bois sombre 45°",
-        ["piece_wood_wall_roof"] = "Mur de toit en bois",
-        ["piece_wood_floor"] = "Plancher en bois",
-        ["piece_chest_wood"] = "Coffre",
         ["piece_container_open"] = "Ouvrir",
-        ["piece_container_empty"] = "Vide",
         ["npc_haldor"] = "Haldor",
-        ["hud_misc"] = "Divers",
-        ["hud_building"] = "Construction",
-        ["hud_furniture"] = "Mobilier",
         ["msg_stackall"] = "Objets empilés :",
         ["msg_stackall_none"] = "Rien à empiler",
-        ["msg_missingrequirement"] = "Ressources manquantes",
     };
 
     private string m_language = "English";
@@ -129,10 +91,6 @@ public class Localization
     // English); unknown tokens stay as they are.
     public string Localize(string text)
     {
-        if (string.IsNullOrEmpty(text))
-        {
-            return text;
-        }
         Dictionary<string, string> table = m_language == "French" ? French : English;
         return Token.Replace(text, match =>
         {
@@ -153,14 +111,6 @@ public class MaterialMan : MonoBehaviour
     private void Awake()
     {
         instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
     }
 
     // Sets a shader property of every renderer of the object. The last flag is not used here.
@@ -252,8 +202,7 @@ public class Trader : MonoBehaviour
         List<TradeItem> available = new List<TradeItem>();
         foreach (TradeItem item in m_items)
         {
-            if (string.IsNullOrEmpty(item.m_requiredGlobalKey) ||
-                (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(item.m_requiredGlobalKey)))
+            if (string.IsNullOrEmpty(item.m_requiredGlobalKey) || ZoneSystem.instance.GetGlobalKey(item.m_requiredGlobalKey))
             {
                 available.Add(item);
             }
