@@ -61,8 +61,8 @@ internal static class Lightning
     else
     {
       // Without a routed RPC instance the rite only plays locally, through the same handler, so
-      // the package layout stays the same.
-      OnRiteRpc(0, pkg);
+      // the package layout stays the same; it is read from its start, as a routed copy is.
+      OnRiteRpc(0, new ZPackage(pkg.GetArray()));
     }
   }
 

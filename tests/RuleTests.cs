@@ -138,6 +138,16 @@ namespace EasyRoofing.Tests
         }
 
         [Fact]
+        public void RiteWithoutRoutedCallsPlaysHere()
+        {
+            Play play = JobTests.ChestFilled();
+            ZRoutedRpc.instance = null;
+            play.Do("use EasyRoofing_ThunderRune", "wait 3.6");
+            Assert.Contains("[effect] fx_thunder_rumble", play.Out.ToString());
+            Assert.Contains("[lightning] strike at (2.0, 3.1, 0.0)", play.Out.ToString());
+        }
+
+        [Fact]
         public void TraderIsChosenByNameWithoutCaseOrSpaces()
         {
             Play play = new Play("globalkey defeated_eikthyr");
