@@ -134,8 +134,8 @@ internal static class Lightning
     // When the scene is absent, nothing is cached and a later call tries again. A failed search
     // also leaves the cache empty, so the prefab scan repeats on the next call.
     if (_incinerator != null || ZNetScene.instance == null) return _incinerator;
-    GameObject ash = ZNetScene.instance.GetPrefab("incinerator");
-    _incinerator = ash != null ? ash.GetComponent<Incinerator>() : null;
+    GameObject incineratorPrefab = ZNetScene.instance.GetPrefab("incinerator");
+    _incinerator = incineratorPrefab != null ? incineratorPrefab.GetComponent<Incinerator>() : null;
     if (_incinerator == null)
     {
       foreach (GameObject prefab in ZNetScene.instance.m_prefabs)
@@ -169,11 +169,11 @@ internal static class Lightning
     foreach (EffectList.EffectData data in lever.m_effectPrefabs)
     {
       if (data == null || data.m_prefab == null || !data.m_enabled) continue;
-      string n = data.m_prefab.name.ToLowerInvariant();
+      string name = data.m_prefab.name.ToLowerInvariant();
       // Lever-named effects are dropped unless their name also mentions thunder, rumble or storm.
-      bool loerver = n.Contains("lever") && !n.Contains("thunder") && !n.Contains("rumble") && !n.Contains("storm");
-      dump.Append(data.m_prefab.name).Append(loerver ? " (retiré) " : " ");
-      if (loerver) continue;
+      bool dropped = name.Contains("lever") && !name.Contains("thunder") && !name.Contains("rumble") && !name.Contains("storm");
+      dump.Append(data.m_prefab.name).Append(dropped ? " (retiré) " : " ");
+      if (dropped) continue;
 
       // Copies are detached from any parent and child transform, because Rumble creates them with
       // no parent at an arbitrary position.
@@ -222,8 +222,8 @@ internal static class Lightning
     // uses the fallback bolt.
     _built = true;
     if (ZNetScene.instance == null) return;
-    Incinerator ash = FindIncinerator();
-    if (ash == null || ash.m_lightingAOEs == null)
+    Incinerator incinerator = FindIncinerator();
+    if (incinerator == null || incinerator.m_lightingAOEs == null)
     {
       Plugin.Log.LogWarning("Éclair de l'oblitérateur introuvable : éclair de secours utilisé.");
       return;
@@ -235,7 +235,7 @@ internal static class Lightning
     mold.SetActive(false);
     UnityEngine.Object.DontDestroyOnLoad(mold);
 
-    GameObject copy = UnityEngine.Object.Instantiate(ash.m_lightingAOEs, mold.transform, false);
+    GameObject copy = UnityEngine.Object.Instantiate(incinerator.m_lightingAOEs, mold.transform, false);
     copy.name = "Bolt";
     copy.transform.localPosition = Vector3.zero;
     copy.transform.localRotation = Quaternion.identity;

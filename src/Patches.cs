@@ -332,9 +332,9 @@ internal static class InventoryStackAllPatch
     if (ritual == null || fromInventory == null || ritual.State != RitualChest.StateRunning) return true;
 
     // The list is a copy because items are removed from the source while looping.
-    List<ItemDrop.ItemData> moved = new List<ItemDrop.ItemData>(fromInventory.GetAllItems());
-    int moving = 0;
-    foreach (ItemDrop.ItemData item in moved)
+    List<ItemDrop.ItemData> items = new List<ItemDrop.ItemData>(fromInventory.GetAllItems());
+    int moved = 0;
+    foreach (ItemDrop.ItemData item in items)
     {
       int amount = ritual.Remaining(item);
       // Unlimited items (int.MaxValue) and items no longer needed are left in place. Stack-all
@@ -347,13 +347,13 @@ internal static class InventoryStackAllPatch
       if (__instance.AddItem(stash))
       {
         fromInventory.RemoveItem(item, qty);
-        moving += qty;
+        moved += qty;
       }
     }
     Player player = Player.m_localPlayer;
     if (player != null)
-      player.Message(MessageHud.MessageType.Center, moving > 0 ? "$msg_stackall " + moving : "$msg_stackall_none");
-    __result = moving;
+      player.Message(MessageHud.MessageType.Center, moved > 0 ? "$msg_stackall " + moved : "$msg_stackall_none");
+    __result = moved;
     return false;
   }
 }
@@ -367,10 +367,10 @@ internal static class InventoryGridDropItemPatch
     RitualChest ritual = RitualChest.Of(target) ?? RitualChest.Of(fromInventory);
     if (ritual == null || ritual.State != RitualChest.StateRunning || item == null || target == null) return true;
 
-    ItemDrop.ItemData dropped = target.GetItemAt(pos.x, pos.y);
+    ItemDrop.ItemData occupant = target.GetItemAt(pos.x, pos.y);
     // An empty slot or a same-name stack passes. Dropping onto a different item would swap the
     // two, so that is refused while a rite runs, in either direction.
-    if (dropped == null || dropped == item || dropped.m_shared.m_name == item.m_shared.m_name) return true;
+    if (occupant == null || occupant == item || occupant.m_shared.m_name == item.m_shared.m_name) return true;
 
     ChestFilter.Refuse(item, ritual);
     __result = false;
