@@ -122,7 +122,7 @@ internal static class HintHud
         // Corners is a shared buffer, so no array is allocated on each call.
         bar.GetWorldCorners(Corners);
         var hi = float.MinValue;
-        var lo = float.MaxValue;
+        var left = float.MaxValue;
         var right = float.MinValue;
         for (var i = 0; i < 4; i++)
         {
@@ -130,14 +130,14 @@ internal static class HintHud
             // the canvas scale.
             var p = parent.InverseTransformPoint(Corners[i]);
             hi = Mathf.Max(hi, p.y);
-            lo = Mathf.Min(lo, p.x);
+            left = Mathf.Min(left, p.x);
             right = Mathf.Max(right, p.x);
         }
 
         // Une barre qui dépasse l'axe du parent vers le haut ou nettement décalée d'un côté n'est
         // pas dans la colonne (par exemple celle des PNJ en haut à droite).
         var r = parent.rect;
-        var center = (lo + right) * 0.5f - r.center.x;
+        var center = (left + right) * 0.5f - r.center.x;
         // Example: in a parent 1920 wide, a bar whose centre is more than 576 from the parent's
         // centre is ignored.
         if (hi > r.center.y || Mathf.Abs(center) > r.width * 0.3f)
@@ -346,7 +346,7 @@ internal static class HintHud
         inner.childForceExpandWidth = false;
         inner.childForceExpandHeight = false;
 
-        var keyText = Text(badgeRect, key, Margin, UiKit.Gold, true);
+        var keyText = Text(badgeRect, key, 14f, UiKit.Gold, true);
         // The badge already has its own dark fill, so the outline set by Text is cleared for the
         // key label.
         keyText.outlineWidth = 0f;

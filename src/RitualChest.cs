@@ -187,7 +187,7 @@ namespace EasyRoofing
         {
             get
             {
-                if (!(_nview != null) || !_nview.IsValid())
+                if (_nview == null || !_nview.IsValid())
                 {
                     return null;
                 }
@@ -376,7 +376,7 @@ namespace EasyRoofing
 
             int bestWaste = width * height - slots;
             // Narrower grids are tried to reduce empty slots, without letting the grid grow much taller than wide.
-            int preferredRows = Mathf.Max(4, height);
+            int preferredRows = Mathf.Max(MaxHeight, height);
             for (int candidateWidth = width - 1; candidateWidth >= 1 && bestWaste > 0; candidateWidth--)
             {
                 int candidateHeight = Mathf.CeilToInt((float)slots / candidateWidth);
@@ -550,14 +550,13 @@ namespace EasyRoofing
             StringBuilder pieces = new StringBuilder();
             foreach (PieceRecord piece in data.Pieces)
             {
-                PieceRecord current = piece;
                 if (pieces.Length > 0)
                 {
                     pieces.Append(';');
                 }
-                pieces.Append(current.Prefab).Append('|')
-                      .Append(F(current.Position.x)).Append('|').Append(F(current.Position.y)).Append('|').Append(F(current.Position.z)).Append('|')
-                      .Append(F(current.Rotation.x)).Append('|').Append(F(current.Rotation.y)).Append('|').Append(F(current.Rotation.z)).Append('|').Append(F(current.Rotation.w));
+                pieces.Append(piece.Prefab).Append('|')
+                      .Append(FormatFloat(piece.Position.x)).Append('|').Append(FormatFloat(piece.Position.y)).Append('|').Append(FormatFloat(piece.Position.z)).Append('|')
+                      .Append(FormatFloat(piece.Rotation.x)).Append('|').Append(FormatFloat(piece.Rotation.y)).Append('|').Append(FormatFloat(piece.Rotation.z)).Append('|').Append(FormatFloat(piece.Rotation.w));
             }
 
             StringBuilder required = new StringBuilder();
@@ -597,12 +596,12 @@ namespace EasyRoofing
         /// Round-trip and culture-invariant, so positions and rotations read back unchanged
         /// regardless of the player's locale.
         /// </summary>
-        private static string F(float v)
+        private static string FormatFloat(float v)
         {
             return v.ToString("R", CultureInfo.InvariantCulture);
         }
 
-        private static float P(string s)
+        private static float ParseFloat(string s)
         {
             float value;
             // An unparsable number reads as 0 instead of failing.
@@ -628,8 +627,8 @@ namespace EasyRoofing
                 pieces.Add(new PieceRecord
                 {
                     Prefab = fields[0],
-                    Position = new Vector3(P(fields[1]), P(fields[2]), P(fields[3])),
-                    Rotation = new Quaternion(P(fields[4]), P(fields[5]), P(fields[6]), P(fields[7]))
+                    Position = new Vector3(ParseFloat(fields[1]), ParseFloat(fields[2]), ParseFloat(fields[3])),
+                    Rotation = new Quaternion(ParseFloat(fields[4]), ParseFloat(fields[5]), ParseFloat(fields[6]), ParseFloat(fields[7]))
                 });
             }
 

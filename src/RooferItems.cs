@@ -39,7 +39,7 @@ namespace EasyRoofing
         /// Each of these stays null until its source is found. The Create methods test for null to
         /// mean "not made yet", which lets both Register paths run in either order.
         /// </summary>
-        private static GameObject _container;
+        private static GameObject _prefabRoot;
         private static GameObject _hammer;
         private static GameObject _rune;
         private static GameObject _chest;
@@ -124,20 +124,20 @@ namespace EasyRoofing
             return player != null && IsHammer(RightItem(player));
         }
 
-        private static Transform Container
+        private static Transform PrefabRoot
         {
             get
             {
-                // The container is made inactive before anything is parented to it, so clones
+                // The root is made inactive before anything is parented to it, so clones
                 // placed under it act as dormant templates. DontDestroyOnLoad keeps them across
-                // scene loads. The null test recreates the container if it was destroyed.
-                if (_container == null)
+                // scene loads. The null test recreates the root if it was destroyed.
+                if (_prefabRoot == null)
                 {
-                    _container = new GameObject("EasyRoofing_Prefabs");
-                    _container.SetActive(false);
-                    UnityEngine.Object.DontDestroyOnLoad(_container);
+                    _prefabRoot = new GameObject("EasyRoofing_Prefabs");
+                    _prefabRoot.SetActive(false);
+                    UnityEngine.Object.DontDestroyOnLoad(_prefabRoot);
                 }
-                return _container.transform;
+                return _prefabRoot.transform;
             }
         }
 
@@ -270,7 +270,7 @@ namespace EasyRoofing
             {
                 return;
             }
-            GameObject go = UnityEngine.Object.Instantiate(source, Container, false);
+            GameObject go = UnityEngine.Object.Instantiate(source, PrefabRoot, false);
             go.name = HammerPrefabName;
 
             ItemDrop itemDrop = go.GetComponent<ItemDrop>();
@@ -298,10 +298,10 @@ namespace EasyRoofing
             // Cloning gives a separate table, so emptying it below never touches the game hammer's
             // table. Without a source table, a bare PieceTable is made at the scene root.
             GameObject tableGo = vanilla != null
-                ? UnityEngine.Object.Instantiate(vanilla.gameObject, Container, false)
+                ? UnityEngine.Object.Instantiate(vanilla.gameObject, PrefabRoot, false)
                 : new GameObject("table", typeof(PieceTable));
-            // Needed for the new-GameObject branch, which is not created under Container.
-            tableGo.transform.SetParent(Container, false);
+            // Needed for the new-GameObject branch, which is not created under PrefabRoot.
+            tableGo.transform.SetParent(PrefabRoot, false);
             tableGo.name = "EasyRoofing_PieceTable";
             _table = tableGo.GetComponent<PieceTable>();
             // Starts empty; only UpdateTable adds the chest.
@@ -336,7 +336,7 @@ namespace EasyRoofing
             {
                 return;
             }
-            GameObject go = UnityEngine.Object.Instantiate(source, Container, false);
+            GameObject go = UnityEngine.Object.Instantiate(source, PrefabRoot, false);
             go.name = RunePrefabName;
 
             ItemDrop itemDrop = go.GetComponent<ItemDrop>();
@@ -372,7 +372,7 @@ namespace EasyRoofing
                 Plugin.Log.LogWarning("Coffre du jeu introuvable : le coffre du rituel ne sera pas disponible.");
                 return;
             }
-            GameObject go = UnityEngine.Object.Instantiate(source, Container, false);
+            GameObject go = UnityEngine.Object.Instantiate(source, PrefabRoot, false);
             go.name = ChestPrefabName;
 
             Piece piece = go.GetComponent<Piece>();
@@ -384,8 +384,8 @@ namespace EasyRoofing
             Container container = go.GetComponent<Container>();
             container.m_name = Lang.Get("chest_name");
             // 8 × 4 = 32 slots.
-            container.m_width = 8;
-            container.m_height = 4;
+            container.m_width = RitualChest.MaxWidth;
+            container.m_height = RitualChest.MaxHeight;
             container.m_autoDestroyEmpty = false; // ne doit jamais disparaître
             // Added to the template, so every placed chest carries it.
             go.AddComponent<RitualChest>();
