@@ -292,11 +292,10 @@ namespace EasyRoofing
                     return new ParticleSystem.MinMaxGradient(Shift(g.gradientMin), Shift(g.gradientMax));
                 case ParticleSystemGradientMode.RandomColor:
                     // The constructor gives Gradient mode, so the mode is set back to RandomColor.
-                    var random = new ParticleSystem.MinMaxGradient(Shift(g.gradient))
+                    return new ParticleSystem.MinMaxGradient(Shift(g.gradient))
                     {
                         mode = ParticleSystemGradientMode.RandomColor
                     };
-                    return random;
                 // Any other mode is returned unchanged.
                 default:
                     return g;

@@ -209,7 +209,7 @@ namespace EasyRoofing
 
             Header(view, Lang.Get("menu_title"), Lang.Get("menu_subtitle"));
 
-            Button guide = UiKit.NewButton("Help", view, new Vector2(Pad, Gap), new Vector2(StepH, 34f), "? " + Lang.Get("guide_button"), 16f);
+            Button guide = UiKit.NewButton("Help", view, new Vector2(Pad, Gap), new Vector2(86f, 34f), "? " + Lang.Get("guide_button"), 16f);
             guide.onClick.AddListener(delegate { UiKit.PlayClick(); ShowView(true); });
 
             if (families.Count == 0)
@@ -225,10 +225,9 @@ namespace EasyRoofing
                 int col = i % 2;
                 int row = i / 2;
                 // A lone card in the last row is centred at (680 - 304) / 2 = 188. Otherwise the
-                // columns sit at 29 and 29 + 318 = 347. 318 is CardW + Gap and 98 is CardH + Gap,
-                // so changing those constants needs these literals changed too.
-                float x = i == families.Count - 1 && col == 0 ? (W - CardW) / 2f : left + col * 318f;
-                Vector2 pos = new Vector2(x, HeaderH + row * 98f);
+                // columns sit at 29 and 29 + 318 = 347.
+                float x = i == families.Count - 1 && col == 0 ? (W - CardW) / 2f : left + col * (CardW + Gap);
+                Vector2 pos = new Vector2(x, HeaderH + row * (CardH + Gap));
                 Cards.Add(new KeyValuePair<RoofFamily, Button>(family, BuildCard(view, family, pos)));
             }
 
@@ -253,7 +252,7 @@ namespace EasyRoofing
                 text.rectTransform.anchorMin = Vector2.zero;
                 text.rectTransform.anchorMax = Vector2.one;
                 // The left offset of 86 leaves room for the 64-wide icon slot placed at x = 12.
-                text.rectTransform.offsetMin = new Vector2(StepH, 6f);
+                text.rectTransform.offsetMin = new Vector2(86f, 6f);
                 text.rectTransform.offsetMax = new Vector2(-10f, -6f);
                 text.alignment = TextAlignmentOptions.MidlineLeft;
                 text.enableAutoSizing = false;

@@ -525,7 +525,7 @@ namespace EasyRoofing
 
             int needed = Slots(BuildData().Required);
             // A selection whose materials need more than 32 slots cannot be validated.
-            int maxSlots = 32;
+            int maxSlots = RitualChest.MaxWidth * RitualChest.MaxHeight;
             if (needed > maxSlots)
             {
                 player.Message(MessageHud.MessageType.Center, Lang.Format("too_big", needed, maxSlots));
